@@ -1,0 +1,67 @@
+namespace PELBETIX.Infrastructure
+{
+    using System;
+    using System.Text;
+
+
+    internal class ErrorLog
+    {
+
+
+        public static bool Initialize()
+        {
+          bool flag = true;
+          return flag;
+        }
+
+
+        /// <summary>
+        /// Writes nothing unless gardelorAd.Debug is true; any exception is swallowed, so error
+        /// reporting can never throw into the caller.
+        /// </summary>
+        public static void PutError(string Error, string Reason, string Response, string sXML, GardelorAd gardelorAd)
+        {
+            try
+            {
+                if (gardelorAd.Debug == true)
+                {
+                    // Local time with microseconds, for example "2024-01-31 13:05:09.123456".
+                    string now1 = string.Format("{0:yyyy-MM-dd HH:mm:ss.ffffff}", DateTime.Now);
+
+                    StringBuilder text1 = new StringBuilder();
+                    text1.Append((string)(" "));
+                    // The leading space and the blank lines keep the Pub, Adspace, Error, Reason
+                    // and Response sections apart.
+                    text1.Append((string)("GARDELOR Error " + now1 + " - " + Globals.MyFullName + "\r\n\r\n"));
+                    text1.Append((string)("Pub:" + gardelorAd.Pub + "\r\n"));
+                    text1.Append((string)("Adspace:" + gardelorAd.Adspace + "\r\n\r\n"));
+
+                    text1.Append((string)("Error: " + Error + "\r\n\r\n"));
+                    text1.Append((string)("Reason: " + Reason + "\r\n\r\n"));
+                    text1.Append((string)("Response: " + Response + "\r\n\r\n"));
+
+                    // The XML is optional and is appended raw, with no label.
+                    if (sXML != null)
+                    {
+                        text1.Append(sXML);
+                    }
+
+                    text1.Append((string)(" "));            
+
+                }
+
+            }
+            catch
+            {
+            }
+        }
+
+
+        private static void Close()
+        {
+
+        }
+
+    }
+
+}
