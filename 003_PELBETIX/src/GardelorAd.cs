@@ -6,7 +6,6 @@ namespace PELBETIX
     using Windows.UI;
     using Windows.UI.Xaml;
     using Windows.Storage;
-    using Windows.Web.Http;
     using Windows.Storage.Streams;
     using Windows.UI.Xaml.Media.Imaging;
     using System.Threading.Tasks;

@@ -13,14 +13,12 @@ using System;
 using Windows.Foundation;
 using Windows.UI.Core;
 using Windows.Graphics.Display;
-using Windows.System.Display;
 using Windows.UI;
 using Windows.Storage;
 using System.Diagnostics;
 using System.Threading;
 using PELBETIX.Infrastructure;
 using System.Xml.Linq;
-using Windows.UI.Xaml.Navigation;
 
 namespace PELBETIX
 {

@@ -1,4 +1,4 @@
-// Stand-in for the Windows Phone 8.1 runtime: Windows.Data.Xml.Dom, backed by System.Xml.
+// Stand-in for the Windows Phone 8.1 runtime: Windows.Data.Xml.Dom, backed by global::System.Xml.
 using System.Collections;
 using System.Collections.Generic;
 
@@ -15,7 +15,7 @@ namespace Windows.Data.Xml.Dom
 
     public sealed class XmlDocument
     {
-        private readonly System.Xml.XmlDocument document = new System.Xml.XmlDocument();
+        private readonly global::System.Xml.XmlDocument document = new global::System.Xml.XmlDocument();
 
         public void LoadXml(string xml)
         {
@@ -29,7 +29,7 @@ namespace Windows.Data.Xml.Dom
 
         public IXmlNode ImportNode(IXmlNode node, bool deep)
         {
-            return new XmlElement((System.Xml.XmlElement)document.ImportNode(((XmlElement)node).Element, deep));
+            return new XmlElement((global::System.Xml.XmlElement)document.ImportNode(((XmlElement)node).Element, deep));
         }
 
         public string GetXml()
@@ -40,9 +40,9 @@ namespace Windows.Data.Xml.Dom
 
     public sealed class XmlElement : IXmlNode
     {
-        internal readonly System.Xml.XmlElement Element;
+        internal readonly global::System.Xml.XmlElement Element;
 
-        internal XmlElement(System.Xml.XmlElement element)
+        internal XmlElement(global::System.Xml.XmlElement element)
         {
             Element = element;
         }
@@ -72,16 +72,16 @@ namespace Windows.Data.Xml.Dom
 
     public sealed class XmlNodeList : IReadOnlyList<IXmlNode>
     {
-        private readonly System.Xml.XmlNodeList nodes;
+        private readonly global::System.Xml.XmlNodeList nodes;
 
-        internal XmlNodeList(System.Xml.XmlNodeList nodes)
+        internal XmlNodeList(global::System.Xml.XmlNodeList nodes)
         {
             this.nodes = nodes;
         }
 
         public IXmlNode this[int index]
         {
-            get { return new XmlElement((System.Xml.XmlElement)nodes[index]); }
+            get { return new XmlElement((global::System.Xml.XmlElement)nodes[index]); }
         }
 
         public int Count
