@@ -758,8 +758,14 @@ namespace PELBETIX
             {
                 GardelorURLRequest.Append("&coppa=0");
             }
-            // This is always sent as true, whatever the FormatStrict property holds.
-            GardelorURLRequest.Append("&formatstrict=true");
+            if (_formatStrict)
+            {
+                GardelorURLRequest.Append("&formatstrict=true");
+            }
+            else
+            {
+                GardelorURLRequest.Append("&formatstrict=false");
+            }
             GardelorURLRequest.Append("&response=XML");
             GardelorURLRequest.Append("&devicemodel=" + PELBETIX.Infrastructure.Globals.DeviceName);
             GardelorURLRequest.Append("&osname=" + PELBETIX.Infrastructure.Globals.OperatingSystem);
@@ -1355,9 +1361,6 @@ catch (Exception e)
                     getAdLoop.Change(_adInterval, _adInterval);
                 }
             }
-        // Dispose runs after every notification. It disposes the timer, sets it to null, and
-        // releases Globals.
-        Dispose();
         return;
         }
 

@@ -48,6 +48,7 @@ namespace PELBETIX.Infrastructure
 
                     text1.Append((string)(" "));            
 
+                    System.Diagnostics.Debug.WriteLine(text1.ToString());
                 }
 
             }
