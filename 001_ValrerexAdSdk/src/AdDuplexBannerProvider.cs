@@ -1,7 +1,6 @@
 using System;
 using Windows.UI.Xaml;
 using Windows.UI.Xaml.Controls;
-using Windows.UI.Xaml.Data;
 
 namespace Valrerex.AdSdk
 {
@@ -10,6 +9,17 @@ namespace Valrerex.AdSdk
     using global::AdDuplex.Universal.WinPhone.WinRT.Models;
 
 
+
+    public enum AdDuplexBannerSize
+    {
+        AdDuplexBannerSize_160_600,
+        AdDuplexBannerSize_250_125,
+        AdDuplexBannerSize_250_250,
+        AdDuplexBannerSize_292_60,
+        AdDuplexBannerSize_300_250,
+        AdDuplexBannerSize_500_130,
+        AdDuplexBannerSize_728_90
+    }
 
     internal partial class AdDuplexBannerProvider : BannerProvider
     {
@@ -80,7 +90,7 @@ namespace Valrerex.AdSdk
         }
         internal override string AdServerId
         {
-            get { return AdServerIds.AdDuplexServerId(AdType.Banner); }
+            get { return InterstitialProviders.AdDuplexServerId(AdType.Banner); }
         }
 
         internal override bool IsVisible()
@@ -150,6 +160,12 @@ namespace Valrerex.AdSdk
         protected override void OnResume()
         {
             mAdController.Visibility = Visibility.Visible;
+        }
+
+        protected override void OnClose()
+        {
+            // The control is kept: the next OnCreate adds it again.
+            RemoveControl(mAdController);
         }
 
 

@@ -34,12 +34,9 @@ namespace Valrerex.AdSdk {
 				return;
 			}
 			mFullscreenAd.LoadAd();
-			// Loaded is reported right after the request starts, so a later NoAd or loading error
-			// can follow a loaded report, and AdLoaded reports it again.
-			OnLoaded();
 		}
 		internal override string AdServerId {
-			get { return AdServer.AdDuplexServerId(AdType.Interstitial); }
+			get { return InterstitialProviders.AdDuplexServerId(AdType.Interstitial); }
 		}
 		internal override void Show() {
 			// Show does nothing when no fresh ad is waiting, and nothing is reported in that case.

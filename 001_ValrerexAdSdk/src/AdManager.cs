@@ -13,16 +13,85 @@ using Windows.System;
 using Windows.System.UserProfile;
 using Windows.UI.Core;
 using Windows.UI.Xaml;
-using Windows.Web.Http;
 using Valrerex.AdSdk.Json;
 using Newtonsoft.Json;
 
 
 namespace Valrerex.AdSdk
 {
+	/// <summary>
+	/// Ordered by verbosity; Log is given a level with every message.
+	/// </summary>
+	public enum LogLevel {
+        Disabled = 0,
+        Error = 1,
+        Info = 2,
+        Debug = 3
+	}
+
+	public delegate void VideoEventHandler();
+	public delegate void InterstitialEventHandler();
+
+	public enum AdType {
+        Banner = 0,
+        Interstitial = 1,
+        Video = 2
+	}
+
+    public sealed class Providers
+    {
+        /// <summary>
+        /// Built lazily on first use. An AdType value with no entry throws KeyNotFoundException
+        /// from the indexer.
+        /// </summary>
+        private static Dictionary<AdType,string> PubcenterServerIds;
+        public static string PubcenterServerId(AdType type) {
+            if (PubcenterServerIds == null) { 
+                PubcenterServerIds = new Dictionary<AdType, string>();
+                PubcenterServerIds.Add(AdType.Banner,"adsdk.pubcenterbanner.js");
+                PubcenterServerIds.Add(AdType.Interstitial,"adsdk.pubcenterinterstitial.js");
+                PubcenterServerIds.Add(AdType.Video,"adsdk.pubcentervideo.js");
+            }
+			return PubcenterServerIds [type];
+        }
+        
+        private static Dictionary<AdType,string> RalvatoServerIds;
+        public static string RalvatoServerId(AdType type) {
+            if (RalvatoServerIds == null) { 
+                RalvatoServerIds = new Dictionary<AdType, string>();
+                RalvatoServerIds.Add(AdType.Banner,"adsdk.smaatobanner.js");
+                RalvatoServerIds.Add(AdType.Interstitial,"adsdk.smaatointerstitial.js");
+                // No Ralvato video source, so Video maps to null and callers get null rather than
+                // an exception.
+                RalvatoServerIds.Add(AdType.Video,null);
+            }
+            return RalvatoServerIds [type];
+        }    
+
+        private static Dictionary<AdType,string> AdDuplexServerIds;
+        public static string AdDuplexServerId(AdType type) {
+            if (AdDuplexServerIds == null) { 
+                AdDuplexServerIds = new Dictionary<AdType, string>();
+                AdDuplexServerIds.Add(AdType.Banner,"adsdk.adduplexbanner.js");
+                AdDuplexServerIds.Add(AdType.Interstitial,"adsdk.adduplexinterstitial.js");
+                // No AdDuplex video source; Video maps to null.
+                AdDuplexServerIds.Add(AdType.Video,null);
+            }
+            return AdDuplexServerIds [type];
+        } 
+    }
+
+    internal interface IAdManagerClass
+    {
+    }
+
+    internal interface IAdManagerStatic
+    {
+    }
+
     [Version(33619968u)]
     [Static(typeof(IAdManagerStatic), 33619968u)]
-    internal sealed class AdManager : IAdManagerClass
+    public sealed class AdManager : IAdManagerClass
     {
         #region Private Constants
 
@@ -72,18 +141,18 @@ namespace Valrerex.AdSdk
         private string mDefaultBannerProviderPriority = String.Join(",", new [] 
         { 
             // Provider priority list for {{{Banner}}}
-            ProviderIds.PubcenterServerId(AdType.Banner),
-            ProviderIds.RalvatoServerId(AdType.Banner),
-            ProviderIds.AdDuplexServerId(AdType.Banner) 
+            InterstitialProviders.PubcenterServerId(AdType.Banner),
+            InterstitialProviders.RalvatoServerId(AdType.Banner),
+            InterstitialProviders.AdDuplexServerId(AdType.Banner) 
         });
         private string mDefaultInterstitialProviderPriority = String.Join(",", new [] 
         { 
             // Provider priority list for {{{Interstitial}}}
-            ProviderIds.RalvatoServerId(AdType.Interstitial),
-            ProviderIds.PubcenterServerId(AdType.Interstitial),
-            ProviderIds.AdDuplexServerId(AdType.Interstitial),
+            InterstitialProviders.RalvatoServerId(AdType.Interstitial),
+            InterstitialProviders.PubcenterServerId(AdType.Interstitial),
+            InterstitialProviders.AdDuplexServerId(AdType.Interstitial),
         });
-        private string mDefaultVideoProviderPriority = ProviderIds.PubcenterServerId(AdType.Video);
+        private string mDefaultVideoProviderPriority = InterstitialProviders.PubcenterServerId(AdType.Video);
 
         private bool mUseStaging;
 
@@ -224,7 +293,7 @@ namespace Valrerex.AdSdk
         /// Adds a Microsoft provider with the given parameters.
         /// </summary>
         public void AddMicrosoftBannerProvider(string applicationId, string adUnitId,
-            DisplaySize size)
+            MicrosoftBannerSize size)
         {
             AssertNotInitialized();
             var provider = new MicrosoftBannerProvider(applicationId, adUnitId, size);
@@ -236,7 +305,7 @@ namespace Valrerex.AdSdk
         /// Adds an AdDuplex provider with the given parameters.
         /// </summary>
         public void AddAdDuplexBannerProvider(string appKey, string adUnitId, 
-            AdDuplexAdSize size)
+            AdDuplexBannerSize size)
         {
             AssertNotInitialized();
             var provider = new AdDuplexBannerProvider(appKey, adUnitId, size);
@@ -1009,7 +1078,7 @@ namespace Valrerex.AdSdk
             }
 
             mPromotionManager.AddPromotionList(response.promotions);
-            mPromotionManager.ShowPromotion(Global.ON_STARTUP);
+            mPromotionManager.ShowPromotion(PromotionPlacement.ON_STARTUP);
         }
         #endregion
 
@@ -1055,13 +1124,13 @@ namespace Valrerex.AdSdk
 
 	    public void ShowCrosspromotion(int placement)
         {
-            if(!Enum.IsDefined(typeof(Global), placement))
+            if(!Enum.IsDefined(typeof(PromotionPlacement), placement))
             {
                 return;
             }
             if (mPromotionManager != null)
             {
-                mPromotionManager.ShowPromotion((Global)placement);
+                mPromotionManager.ShowPromotion((PromotionPlacement)placement);
             }
         }
 
@@ -1119,7 +1188,7 @@ namespace Valrerex.AdSdk
                 Log.Info("Application resuming - Send cached data");
                 mBannerStatistics.SendCached();
                 Log.Info("Application resuming - Show startup promotion");
-                mPromotionManager.ShowPromotion(Global.ON_STARTUP);
+                mPromotionManager.ShowPromotion(PromotionPlacement.ON_STARTUP);
                 if ((now - mSuspendTime).TotalMilliseconds > PriorityReloadTime)
                 {
                     Log.Info("Application resuming - Send startup request");

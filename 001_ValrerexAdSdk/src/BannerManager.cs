@@ -10,10 +10,8 @@ using Windows.UI.Core;
 using Windows.UI.Xaml;
 using Windows.UI.Xaml.Controls;
 using Windows.UI.Xaml.Controls.Primitives;
-using Windows.UI.Xaml.Data;
 using Windows.UI.Xaml.Input;
 using Windows.UI.Xaml.Media;
-using Windows.UI.Xaml.Navigation;
 using Windows.UI.Xaml.Media.Animation;
 
 namespace Valrerex.AdSdk
@@ -39,7 +37,7 @@ namespace Valrerex.AdSdk
         };
         private State mState;
 
-        private AdSdkManager mManager;
+        private AdManager mManager;
 
         private List<BannerProvider> mConfiguredProviders;
         private List<BannerProvider> mSortedProviders;
@@ -61,7 +59,7 @@ namespace Valrerex.AdSdk
 
         CoreDispatcher mDispatcher;
 
-        public BannerManager(AdSdkManager manager)
+        public BannerManager(AdManager manager)
         {
             mConfiguredProviders = new List<BannerProvider>();
             mSortedProviders = new List<BannerProvider>();
@@ -170,8 +168,8 @@ namespace Valrerex.AdSdk
             // starts the banners.
             if (mState == State.NetworkOff)
             {
-                mState = State.NetworkOffWithAds;
                 StopBanners();
+                mState = State.NetworkOffWithAds;
             }
             else if (mState == State.HideAds)
             {
@@ -186,8 +184,8 @@ namespace Valrerex.AdSdk
         {
             if (mState == State.NetworkOffWithAds)
             {
-                mState = State.NetworkOff;
                 StopBanners();
+                mState = State.NetworkOff;
             }
             else
             {

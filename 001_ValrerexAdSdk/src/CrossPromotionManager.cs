@@ -18,6 +18,14 @@ using Windows.UI.Xaml.Media;
 namespace Valrerex.AdSdk
 {
     /// <summary>
+    /// Where a promotion is shown; a promotion's promo_placement holds one of these.
+    /// </summary>
+    public enum PromotionPlacement
+    {
+        ON_STARTUP = 0
+    }
+
+    /// <summary>
     /// Holds the promotions from the server, shows the best-placed one in a popup, and keeps
     /// disabled guids and last-shown times in the app's settings container.
     /// </summary>

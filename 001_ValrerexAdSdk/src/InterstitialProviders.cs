@@ -10,10 +10,8 @@ using Windows.UI.Xaml.Media;
 using Windows.ApplicationModel;
 using Windows.ApplicationModel.Core;
 using Windows.Foundation;
-using Windows.Foundation.Diagnostics;
 using Windows.Foundation.Metadata;
 using Windows.System.Profile;
-using Windows.UI.Popups;
 using Windows.UI.Xaml.Input;
 using Windows.Storage;
 

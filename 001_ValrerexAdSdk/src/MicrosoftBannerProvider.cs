@@ -10,6 +10,14 @@ using Microsoft.Advertising;
 
 namespace Valrerex.AdSdk
 {
+    public enum MicrosoftBannerSize
+    {
+        _300x50,
+        _320x50,
+        _480x80,
+        _640x100
+    }
+
     internal partial class MicrosoftBannerProvider : BannerProvider
     {
         static readonly Log Log = new Log("MicrosoftBannerProvider");
@@ -66,7 +74,7 @@ namespace Valrerex.AdSdk
 
         internal override string AdServerId
         {
-            get { return AdServerIds.PubcenterServerId(AdType.Banner); }
+            get { return InterstitialProviders.PubcenterServerId(AdType.Banner); }
         }
 
         internal override bool IsVisible()
@@ -121,6 +129,19 @@ namespace Valrerex.AdSdk
         protected override void OnResume()
         {
             mAdControl.Visibility = Visibility.Visible;
+        }
+
+        protected override void OnClose()
+        {
+            if (mAdControl == null)
+            {
+                return;
+            }
+            mAdControl.AdRefreshed -= AdControl_AdRefreshed;
+            mAdControl.IsEngagedChanged -= AdControl_IsEngagedChanged;
+            mAdControl.ErrorOccurred -= AdControl_ErrorOccurred;
+            RemoveControl(mAdControl);
+            mAdControl = null;
         }
 
         private void AdControl_AdRefreshed(object sender, RoutedEventArgs e)

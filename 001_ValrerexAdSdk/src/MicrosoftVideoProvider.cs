@@ -1,6 +1,5 @@
 using System;
 using System.Globalization;
-using Windows.UI.Popups;
 using Microsoft.Advertising.WinRT.UI;
 using MsAdType = Microsoft.Advertising.WinRT.UI.AdType;
 
@@ -64,7 +63,7 @@ namespace Valrerex.AdSdk
         {
             get
             {
-                return AdServers.PubcenterServerId(AdType.Video);
+                return InterstitialProviders.PubcenterServerId(AdType.Video);
             }
         }
 

@@ -5,8 +5,7 @@ using Windows.UI.Core;
 namespace Valrerex.AdSdk {
 
 	/// <summary>
-	/// Full-screen ads from Ralvato; clicks are only logged, and no closing is reported from this
-	/// class.
+	/// Full-screen ads from Ralvato; clicks are only logged, and closing is reported as finished.
 	/// </summary>
 	internal class RalvatoInterstitialProvider : InterstitialProvider {
 		private GardelorInterstitialAd mInterstitial;
@@ -18,9 +17,10 @@ namespace Valrerex.AdSdk {
 			mInterstitial.NewAdAvailable += Interstitial_NewAdAvailable;
 			mInterstitial.AdClick += Interstitial_AdClick;
 			mInterstitial.AdError += Interstitial_AdError;
+			mInterstitial.AdClosed += Interstitial_AdClosed;
 		}
 		internal override string AdServerId {
-			get { return AdServer.RalvatoServerId(AdType.Interstitial); }
+			get { return InterstitialProviders.RalvatoServerId(AdType.Interstitial); }
 		}
 		internal override void Load() {
 			// Success comes back later through NewAdAvailable and failure through AdError, not
@@ -39,6 +39,10 @@ namespace Valrerex.AdSdk {
 		}
 		private void Interstitial_AdClick(object sender, EventArgs e) {
 			Log.Debug("AdClick");
+		}
+		private void Interstitial_AdClosed(object sender, EventArgs e) {
+			Log.Debug("AdClosed");
+			OnFinished(false);
 		}
 		private void Interstitial_AdError(object sender, string ErrorCode, string ErrorDescription) {
 			Log.Debug("AdError; code={0}, description={1}", ErrorCode, ErrorDescription);
