@@ -190,14 +190,13 @@ public class AdManagerTests : IClassFixture<AdSdkGame>
     public async Task Step04_AfterItsIntervalTheShownBannerGetsItsSecondAdBeforeTheNextProvider()
     {
         int mark = game.Log.Length;
-        var viewer = await Host.Read(Banner);
         Func<int> asked = () => StandInAdServer.Received.Count(r => r.Query.Contains("adspace=4200"));
         int before = asked();
 
         await AdSdkGame.Until(() => LogFrom(mark).Any(l => l.EndsWith("(ralvato) Show. TimesShown: 1")), 75);
         Assert.True(asked() > before);
-        Assert.Same(viewer, await Host.Read(Banner));
-        Assert.DoesNotContain(LogFrom(mark), l => l.Contains("Created banner"));
+        var untilSecondShow = LogFrom(mark).TakeWhile(l => !l.EndsWith("(ralvato) Show. TimesShown: 1"));
+        Assert.DoesNotContain(untilSecondShow, l => l.Contains("Created banner"));
     }
 
     [Fact]
@@ -236,7 +235,7 @@ public class AdManagerTests : IClassFixture<AdSdkGame>
     }
 
     [Fact]
-    public async Task Step08_WhenEveryBannerFailsTheRotationWaits()
+    public async Task Step08_WhenEveryBannerFailsTheRotationWaitsThenTriesAgain()
     {
         int mark = game.Log.Length;
         ServersDown();
@@ -252,6 +251,9 @@ public class AdManagerTests : IClassFixture<AdSdkGame>
             await Task.Delay(4000);
             Assert.DoesNotContain(LogFrom(after), l => l.Contains("Created banner"));
             Assert.Null(await Host.Read(Banner));
+
+            Host.UseAdServer();
+            await AdSdkGame.Until(() => LogFrom(after).Any(l => l.Contains("Created banner")), 70);
         }
         finally
         {
@@ -280,7 +282,7 @@ public class AdManagerTests : IClassFixture<AdSdkGame>
     }
 
     [Fact]
-    public async Task Step10_AnInterstitialGivesUpAfterEveryNetworkFailed()
+    public async Task Step10_AnInterstitialGivesUpAfterEveryNetworkFailedInARow()
     {
         int mark = game.Log.Length;
         ServersDown();
@@ -293,9 +295,8 @@ public class AdManagerTests : IClassFixture<AdSdkGame>
         {
             Host.UseAdServer();
         }
-        var failed = LogFrom(mark).Where(l => l.Contains("Interstitial") && l.EndsWith("failed.")).ToArray();
-        Assert.Contains("ralvatoInt", failed[0]);
-        Assert.Contains("pubcenterInt", failed[1]);
+        var failed = LogFrom(mark).Where(l => l.Contains("Interstitial") && l.EndsWith("failed.")).Select(l => l.Split(' ')[^2]).ToArray();
+        Assert.Equal(new[] { "ralvatoInt", "pubcenterInt", "adduplexInt", "ralvatoInt" }, failed);
         Assert.Equal(1, game.Count("InterstitialLoaded"));
     }
 

@@ -484,8 +484,9 @@ namespace Valrerex.AdSdk
                     // failure in a row.
                     if (++mFailedProviders > mSortedProviders.Count)
                     {
-                        // tried them all, go idle.
+                        // tried them all, go idle; Reset leaves ShowAds, which the retry below needs.
                         Reset();
+                        mState = State.ShowAds;
 
                         Log.Info("All banners failed; waiting for a bit.");
                         TimerScheduleNext(BannerErrorInterval);

@@ -165,6 +165,7 @@ namespace Valrerex.AdSdk
         internal void OnLoaded(InterstitialProvider provider)
         {
             Log.Info("Interstitial {0} loaded.", provider.AdServerId);
+            mFailedProviders = 0;
             mState = State.Loaded;
             mAdManager.OnInterstitialLoaded();
         }

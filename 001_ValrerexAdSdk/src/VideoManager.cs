@@ -156,6 +156,7 @@ namespace Valrerex.AdSdk
             Log.Info("Video {0} loaded.", provider.AdServerId);
             // A provider may fetch its next video unasked; that one is shown from this provider.
             mCurrentProvider = provider;
+            mFailedProviders = 0;
             mState = State.Loaded;
             mAdManager.OnVideoLoaded();
             if (mPlayAfterLoad)
