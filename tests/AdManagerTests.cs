@@ -13,7 +13,9 @@ using Windows.Networking.Connectivity;
 using Windows.Phone.UI.Input;
 using Windows.UI.Xaml;
 using Windows.UI.Xaml.Controls;
+using Windows.System;
 using Windows.UI.Xaml.Media;
+using Windows.UI.Xaml.Shapes;
 using Xunit;
 using Xunit.Abstractions;
 using Xunit.Sdk;
@@ -28,9 +30,10 @@ public class ByName : ITestCaseOrderer
 }
 
 /// <summary>
-/// The game's setup, once per process as AdManager allows: banners Microsoft (no ad unit: fails),
-/// Ralvato, AdDuplex (no ad unit: fails); interstitials tried Microsoft (fails), AdDuplex (fails),
-/// Ralvato; a Microsoft video. The library's log and events are recorded.
+/// The game's setup, once per process as AdManager allows, for the package com.example.tests on
+/// the staging backend: banners Microsoft (no ad unit: fails), Ralvato, AdDuplex (no ad unit:
+/// fails); interstitials tried Microsoft (fails), AdDuplex (fails), Ralvato, the order of the
+/// startup reply; a Microsoft video. The library's log and events are recorded.
 /// </summary>
 public class AdSdkGame : TraceListener
 {
@@ -48,6 +51,8 @@ public class AdSdkGame : TraceListener
         Host.Ui(() =>
         {
             var ads = AdManager.Instance;
+            ads.OverridePackageName("com.example.tests");
+            ads.UseStaging(true);
             BannerLayer = VisualTreeHelper.GetOpenPopups(Window.Current).Select(p => p.Child).OfType<Grid>().Single();
             ads.AddMicrosoftBannerProvider("ms-app", "", MicrosoftBannerSize._480x80);
             ads.AddRalvatoBannerProvider(1100, 4200, 480, 80);
@@ -55,7 +60,6 @@ public class AdSdkGame : TraceListener
             ads.AddRalvatoInterstitialProvider(1100, 4300);
             ads.AddMicrosoftInterstitialProvider("ms-app", "");
             ads.AddAdDuplexInterstitialProvider("dup-app", "");
-            ads.SetDefaultPriority(Valrerex.AdSdk.AdType.Interstitial, "pubcenterInt", "adduplexInt", "ralvatoInt");
             ads.AddMicrosoftVideoProvider("ms-app", "video-unit");
             ads.UseMobileAppTracking("advertiser", "conversion-key", false);
             ads.SetLogLevel(LogLevel.Debug);
@@ -157,7 +161,11 @@ public class AdManagerTests : IClassFixture<AdSdkGame>
     public void Step01_InitializeAsksForTheAppsSettingsAndMeasuresTheSession()
     {
         var startup = StandInAdServer.Received.Last(r => r.Path == "/api/startup_request");
-        Assert.Contains("\"platform\":\"wphone\"", startup.Body);
+        Assert.Equal("ads-staging.example:3000", startup.Host);
+        foreach (var part in new[] { "\"package_name\":\"com.example.tests\"", "\"platform\":\"wphone\"", "\"startCount\":1", "\"cpu\":\"ARM\"", "\"device\":\"Phone\"" })
+        {
+            Assert.Contains(part, startup.Body);
+        }
         Assert.Equal("advertiser", Assert.Single(MobileAppTracker.MeasuredSessions).AdvertiserId);
     }
 
@@ -173,7 +181,52 @@ public class AdManagerTests : IClassFixture<AdSdkGame>
     }
 
     [Fact]
-    public async Task Step03_BannersFollowThePriorityListAndSkipAFailingProvider()
+    public async Task Step03_TheStartupReplysSettingsAreReadWithTheDefaultForMissingOrNonIntegerOnes()
+    {
+        await Host.Ui(() =>
+        {
+            Assert.Equal(25, ads.GetIntSetting("coins_per_video", 0));
+            Assert.Equal("Welcome back, driver!", ads.GetStringSetting("welcome_text", ""));
+            Assert.Equal(7, ads.GetIntSetting("bad_number", 7));
+            Assert.Equal(3, ads.GetIntSetting("missing", 3));
+            Assert.Equal("none", ads.GetStringSetting("missing", "none"));
+        });
+    }
+
+    [Fact]
+    public async Task Step04_TheStartupPromotionCountsAnImpressionAndYesLaunchesItsPage()
+    {
+        const string guid = "e7b1d3f5-2a6c-4b8e-9d07-3f5a1c7e9b24";
+        var page = await CrossPromotionTests.Shown();
+        Assert.Contains("Mountain Rally", await Host.Read(() => page.Html));
+        Assert.True(ads.IsCrossPromotionOpen());
+        await CrossPromotionTests.Posted("/api/incr_promo_impressions", guid);
+
+        await Host.Ui(() => page.Notify("yes"));
+        Assert.Equal("http://store.example/apps/mountain-rally", Launcher.LaunchedUris.Last().ToString());
+        Assert.False(ads.IsCrossPromotionOpen());
+        Assert.Equal("ads-staging.example:3000", (await CrossPromotionTests.Posted("/api/incr_promo_clicks", guid)).Host);
+    }
+
+    [Fact]
+    public async Task Step05_SuspendClosesAPromotionAndBackDismissesItForThisRun()
+    {
+        await Host.Ui(() => ads.ShowCrosspromotion((int)PromotionPlacement.ON_STARTUP));
+        var page = await CrossPromotionTests.Shown();
+        Assert.Contains("Moto Trials", await Host.Read(() => page.Html));
+        await Host.Ui(() => Application.Current.Suspend());
+        Assert.False(ads.IsCrossPromotionOpen());
+
+        await Host.Ui(() => Application.Current.Resume());
+        Assert.True(ads.IsCrossPromotionOpen());
+        Assert.True(await Host.Read(HardwareButtons.PressBack));
+        Assert.False(ads.IsCrossPromotionOpen());
+        await Host.Ui(() => ads.ShowCrosspromotion((int)PromotionPlacement.ON_STARTUP));
+        Assert.False(ads.IsCrossPromotionOpen());
+    }
+
+    [Fact]
+    public async Task Step06_BannersFollowThePriorityListAndSkipAFailingProvider()
     {
         int mark = game.Log.Length;
         await Host.Ui(() => ads.ShowBanners());
@@ -187,7 +240,7 @@ public class AdManagerTests : IClassFixture<AdSdkGame>
     }
 
     [Fact]
-    public async Task Step04_AfterItsIntervalTheShownBannerGetsItsSecondAdBeforeTheNextProvider()
+    public async Task Step07_AfterItsIntervalTheShownBannerGetsItsSecondAdBeforeTheNextProvider()
     {
         int mark = game.Log.Length;
         Func<int> asked = () => StandInAdServer.Received.Count(r => r.Query.Contains("adspace=4200"));
@@ -200,7 +253,7 @@ public class AdManagerTests : IClassFixture<AdSdkGame>
     }
 
     [Fact]
-    public async Task Step05_BannersStopWhileOfflineAndAShowWishMadeOfflineStartsThemOnReturn()
+    public async Task Step08_BannersStopWhileOfflineAndAShowWishMadeOfflineStartsThemOnReturn()
     {
         await Network(false);
         Assert.Null(await Host.Read(Banner));
@@ -216,7 +269,7 @@ public class AdManagerTests : IClassFixture<AdSdkGame>
     }
 
     [Fact]
-    public async Task Step06_SuspendPausesTheBannerAndResumeShowsItAgain()
+    public async Task Step09_SuspendPausesTheBannerAndResumeShowsItAgain()
     {
         var viewer = Assert.IsType<GardelorAdViewer>(await Host.Read(Banner));
         await Host.Ui(() => Application.Current.Suspend());
@@ -227,7 +280,30 @@ public class AdManagerTests : IClassFixture<AdSdkGame>
     }
 
     [Fact]
-    public async Task Step07_TheBannerLayerFollowsTheWindowSize()
+    public async Task Step10_ResumePostsTheBannerStatisticsOnceAndClearsThem()
+    {
+        var viewer = Assert.IsType<GardelorAdViewer>(await Host.Read(Banner));
+        int mark = game.Log.Length;
+        await Host.Ui(() => ((Rectangle)viewer.FindName("rectangleForGestures")).Tap());
+        await Host.Ui(() => HardwareButtons.PressBack());
+        await AdSdkGame.Until(() => LogFrom(mark).Any(l => l.EndsWith("Banner loaded: ralvato")), 10);
+        Func<ReceivedRequest[]> stats = () => StandInAdServer.Received.Where(r => r.Path == "/api/stats").ToArray();
+        int posted = stats().Length;
+
+        await Host.Ui(() => { Application.Current.Suspend(); Application.Current.Resume(); });
+        await AdSdkGame.Until(() => stats().Length == posted + 1, 10);
+        var sent = stats().Last();
+        Assert.Equal("ads-staging.example:3000", sent.Host);
+        Assert.Contains("\"impressions\":{\"ralvato\":1}", sent.Body);
+        Assert.Contains("\"clicks\":{\"ralvato\":1}", sent.Body);
+
+        await Host.Ui(() => { Application.Current.Suspend(); Application.Current.Resume(); });
+        await Task.Delay(1000);
+        Assert.Equal(posted + 1, stats().Length);
+    }
+
+    [Fact]
+    public async Task Step11_TheBannerLayerFollowsTheWindowSize()
     {
         await Host.Ui(() => Window.Current.Resize(800, 480));
         Assert.Equal((800.0, 480.0), await Host.Read(() => (BannerLayer().Width, BannerLayer().Height)));
@@ -235,7 +311,7 @@ public class AdManagerTests : IClassFixture<AdSdkGame>
     }
 
     [Fact]
-    public async Task Step08_WhenEveryBannerFailsTheRotationWaitsThenTriesAgain()
+    public async Task Step12_WhenEveryBannerFailsTheRotationWaitsThenTriesAgain()
     {
         int mark = game.Log.Length;
         ServersDown();
@@ -262,7 +338,7 @@ public class AdManagerTests : IClassFixture<AdSdkGame>
     }
 
     [Fact]
-    public async Task Step09_AnInterstitialLoadsOnceFromTheFirstNetworkWithAnAdAndFinishesWhenClosed()
+    public async Task Step13_AnInterstitialLoadsOnceFromTheFirstNetworkWithAnAdAndFinishesWhenClosed()
     {
         int mark = game.Log.Length;
         await Host.Ui(() => ads.LoadInterstitial());
@@ -282,7 +358,7 @@ public class AdManagerTests : IClassFixture<AdSdkGame>
     }
 
     [Fact]
-    public async Task Step10_AnInterstitialGivesUpAfterEveryNetworkFailedInARow()
+    public async Task Step14_AnInterstitialGivesUpAfterEveryNetworkFailedInARow()
     {
         int mark = game.Log.Length;
         ServersDown();
@@ -301,7 +377,7 @@ public class AdManagerTests : IClassFixture<AdSdkGame>
     }
 
     [Fact]
-    public async Task Step11_LoadAndPlayVideoPlaysTheVideoToItsEnd()
+    public async Task Step15_LoadAndPlayVideoPlaysTheVideoToItsEnd()
     {
         await Host.Ui(() => ads.LoadAndPlayVideo());
         await AdSdkGame.Until(() => ads.IsDisplayingVideoAds(), 5);
@@ -310,7 +386,7 @@ public class AdManagerTests : IClassFixture<AdSdkGame>
     }
 
     [Fact]
-    public async Task Step12_BackCancelsAPlayingVideo()
+    public async Task Step16_BackCancelsAPlayingVideo()
     {
         await Host.Ui(() => ads.LoadAndPlayVideo());
         await AdSdkGame.Until(() => ads.IsDisplayingVideoAds(), 5);
@@ -320,7 +396,7 @@ public class AdManagerTests : IClassFixture<AdSdkGame>
     }
 
     [Fact]
-    public async Task Step13_AdFreeTakesTheBannersAwayForGood()
+    public async Task Step17_AdFreeTakesTheBannersAwayForGood()
     {
         await Host.Ui(() => ads.ShowBanners());
         await AdSdkGame.Until(() => Banner() is GardelorAdViewer, 10);

@@ -328,8 +328,8 @@ namespace Valrerex.AdSdk
             {
                 var now = DateTime.Now;
                 var lastShown = mPromotionTimestamps[promoId];
-                // The time passed was longer than allowed show timeframe
-                if ((now - lastShown).TotalHours > secondsBetweenShows)
+                // More seconds have passed since the last showing than reshow asks for
+                if ((now - lastShown).TotalSeconds > secondsBetweenShows)
                 {
                     return true;
                 }

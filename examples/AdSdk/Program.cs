@@ -1,16 +1,20 @@
 // Plays the game's part for the Valrerex AdSdk, on the UI thread as a game does: it configures the
 // ad networks, initializes the library and asks for banners, an interstitial and a video, against
-// the ad server that http_proxy points at; then the phone's part: the network goes off and on, the
-// app is suspended and resumed. It prints what the user would see, the events and the log.
+// the ad server that http_proxy points at; it reads the server's settings and answers the startup
+// promotion; then the phone's part: the network goes off and on, the app is suspended and resumed.
+// It prints what the user would see, the events, the log and what the backend received.
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
+using System.Net.Http;
 using System.Threading.Tasks;
+using Newtonsoft.Json.Linq;
 using PELBETIX;
 using Valrerex.AdSdk;
 using Windows.ApplicationModel.Core;
 using Windows.Networking.Connectivity;
+using Windows.System;
 using Windows.UI.Core;
 using Windows.UI.Xaml;
 using Windows.UI.Xaml.Controls;
@@ -81,6 +85,13 @@ static class Program
         return shown;
     }
 
+    /// <summary>The page of the cross-promotion dialog on screen, or null.</summary>
+    static WebView PromotionPage()
+    {
+        return VisualTreeHelper.GetOpenPopups(Window.Current).Select(p => p.Child).OfType<Grid>()
+            .SelectMany(g => g.Children.OfType<UserControl>()).Select(d => d.FindName("mWebView")).OfType<WebView>().FirstOrDefault();
+    }
+
     static void Say(string text)
     {
         Console.WriteLine("== " + text);
@@ -125,6 +136,16 @@ static class Program
             Ads.Initialize();
         });
         await startupReply;
+
+        await Ui(() =>
+        {
+            Say("Setting coins_per_video, by GetIntSetting: " + Ads.GetIntSetting("coins_per_video", 0));
+            Say("Setting welcome_text, by GetStringSetting: " + Ads.GetStringSetting("welcome_text", ""));
+            Say("Cross-promotion open: " + Ads.IsCrossPromotionOpen() + ", showing " + PromotionPage().Html);
+            Say("The user answers Yes");
+            PromotionPage().Notify("yes");
+        });
+        await Ui(() => Say("Launched: " + Launcher.LaunchedUris.Last() + "; cross-promotion open: " + Ads.IsCrossPromotionOpen()));
 
         Say("ShowBanners");
         var bannerLoaded = ConsoleLog.Next("Banner loaded:");
@@ -180,5 +201,15 @@ static class Program
                 Say("A provider added after Initialize is refused: " + e.Message);
             }
         });
+
+        await Task.Delay(500);
+        Say("What the backend received:");
+        foreach (var request in JArray.Parse(await new HttpClient().GetStringAsync("http://ads.example:3000/stub/received")))
+        {
+            if (((string)request["path"]).StartsWith("/api/"))
+            {
+                Console.WriteLine("  " + request["method"] + " " + request["host"] + request["path"] + " " + request["body"]);
+            }
+        }
     }
 }
