@@ -151,8 +151,10 @@ public class PelbetixTests : IDisposable
     {
         using (var reply = new Host.Reply("<?xml version=\"1.0\"?><response><status>success</status><ads><ad id=\"9\" type=\"RICHMEDIA\"><mediadata>&lt;div/&gt;</mediadata><beacons><beacon>http://adserver.example/beacon/9</beacon></beacons></ad></ads></response>"))
         {
-            var viewer = await StartViewer(new SemaphoreSlim(0), v => v.Adspace = 306);
-            var deadline = DateTime.Now.AddSeconds(20);
+            // The viewer asks again at once, or, when the reply's own reschedule comes after that,
+            // one AdInterval later.
+            var viewer = await StartViewer(new SemaphoreSlim(0), v => { v.Adspace = 306; v.AdInterval = 10000; });
+            var deadline = DateTime.Now.AddSeconds(15);
             while (reply.Paths.Count(p => p == "/oapi/reqAd.jsp") < 2 && DateTime.Now < deadline)
             {
                 await Task.Delay(100);
