@@ -148,17 +148,14 @@ namespace Windows.UI.Xaml.Controls
 
     public sealed class WebViewNavigationCompletedEventArgs
     {
-        internal WebViewNavigationCompletedEventArgs(Uri uri)
+        internal WebViewNavigationCompletedEventArgs()
         {
-            Uri = uri;
         }
 
         public bool IsSuccess
         {
             get { return true; }
         }
-
-        public Uri Uri { get; }
 
         public WebErrorStatus WebErrorStatus
         {
@@ -193,14 +190,14 @@ namespace Windows.UI.Xaml.Controls
         {
             Source = source;
             Html = null;
-            Complete(source);
+            Complete();
         }
 
         public void NavigateToString(string text)
         {
             Source = null;
             Html = text;
-            Complete(null);
+            Complete();
         }
 
         public Task<string> InvokeScriptAsync(string scriptName, IEnumerable<string> arguments)
@@ -214,11 +211,11 @@ namespace Windows.UI.Xaml.Controls
             ScriptNotify?.Invoke(this, new NotifyEventArgs(value));
         }
 
-        private void Complete(Uri uri)
+        private void Complete()
         {
             // The page "loads" once the UI thread gets to it, as a real navigation completes later.
             Dispatcher.RunAsync(Windows.UI.Core.CoreDispatcherPriority.Normal, () =>
-                NavigationCompleted?.Invoke(this, new WebViewNavigationCompletedEventArgs(uri)));
+                NavigationCompleted?.Invoke(this, new WebViewNavigationCompletedEventArgs()));
         }
     }
 }

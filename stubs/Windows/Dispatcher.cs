@@ -27,27 +27,14 @@ namespace Windows.UI.Core
         internal IdleDispatchedHandlerArgs()
         {
         }
-
-        public bool IsDispatcherIdle
-        {
-            get { return true; }
-        }
     }
 
     public sealed class CoreDispatcher
     {
         private readonly BlockingCollection<Action> queue = new BlockingCollection<Action>();
-        private readonly Thread thread;
-
         internal CoreDispatcher()
         {
-            thread = new Thread(Loop) { IsBackground = true, Name = "UI thread" };
-            thread.Start();
-        }
-
-        public bool HasThreadAccess
-        {
-            get { return Thread.CurrentThread == thread; }
+            new Thread(Loop) { IsBackground = true, Name = "UI thread" }.Start();
         }
 
         public Task RunAsync(CoreDispatcherPriority priority, DispatchedHandler agileCallback)
@@ -112,18 +99,6 @@ namespace Windows.UI.Core
             public override void Post(SendOrPostCallback d, object state)
             {
                 dispatcher.Post(() => d(state));
-            }
-
-            public override void Send(SendOrPostCallback d, object state)
-            {
-                if (dispatcher.HasThreadAccess)
-                {
-                    d(state);
-                }
-                else
-                {
-                    dispatcher.RunAsync(CoreDispatcherPriority.Normal, () => d(state)).Wait();
-                }
             }
 
             public override SynchronizationContext CreateCopy()

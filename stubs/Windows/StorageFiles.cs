@@ -46,11 +46,6 @@ namespace Windows.Storage
 
         public string Path { get; }
 
-        public string Name
-        {
-            get { return global::System.IO.Path.GetFileName(Path); }
-        }
-
         public Task<StorageFolder> CreateFolderAsync(string desiredName, CreationCollisionOption options)
         {
             string path = global::System.IO.Path.Combine(Path, desiredName);

@@ -59,12 +59,9 @@ namespace Windows.UI.Xaml
 
     public sealed class ExceptionRoutedEventArgs : RoutedEventArgs
     {
-        internal ExceptionRoutedEventArgs(string errorMessage)
+        internal ExceptionRoutedEventArgs()
         {
-            ErrorMessage = errorMessage;
         }
-
-        public string ErrorMessage { get; }
     }
 
     public delegate void RoutedEventHandler(object sender, RoutedEventArgs e);
@@ -208,8 +205,6 @@ namespace Windows.UI.Xaml
 
         public Rect Bounds { get; private set; } = new Rect(0, 0, 480, 800);
 
-        public bool Visible { get; private set; } = true;
-
         public CoreDispatcher Dispatcher
         {
             get { return CoreApplication.MainView.CoreWindow.Dispatcher; }
@@ -246,7 +241,6 @@ namespace Windows.UI.Xaml
         /// <summary>The window is hidden or shown again (host side).</summary>
         public void SetVisible(bool visible)
         {
-            Visible = visible;
             VisibilityChanged?.Invoke(this, new VisibilityChangedEventArgs(visible));
         }
     }
@@ -289,7 +283,6 @@ namespace Windows.UI.Xaml.Input
 {
     public sealed class TappedRoutedEventArgs : RoutedEventArgs
     {
-        public bool Handled { get; set; }
     }
 
     public delegate void TappedEventHandler(object sender, TappedRoutedEventArgs e);
