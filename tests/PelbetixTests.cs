@@ -106,6 +106,21 @@ public class PelbetixTests : IDisposable
     }
 
     [Fact]
+    public async Task HidingTheWindowStopsAdsAndShowingItStartsThemAgain()
+    {
+        var ads = new SemaphoreSlim(0);
+        var viewer = await StartViewer(ads, v => v.Adspace = 315);
+        await Host.Within(ads.WaitAsync());
+
+        await Host.Ui(() => Window.Current.SetVisible(false));
+        Assert.Equal("stopped", viewer.Status);
+        await Host.Ui(() => Window.Current.SetVisible(true));
+        Assert.Equal("started", viewer.Status);
+        await Host.Within(ads.WaitAsync());
+        await Host.Ui(() => viewer.StopAds());
+    }
+
+    [Fact]
     public async Task MediumRectangleAsksForMedrect()
     {
         var ads = new SemaphoreSlim(0);
