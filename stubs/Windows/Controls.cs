@@ -73,18 +73,7 @@ namespace Windows.UI.Xaml.Controls
         public UIElement Content
         {
             get { return content; }
-            set
-            {
-                if (content != null)
-                {
-                    Release(content);
-                }
-                content = value;
-                if (content != null)
-                {
-                    Adopt(content);
-                }
-            }
+            set { SetChild(ref content, value); }
         }
 
         internal override IEnumerable<UIElement> LogicalChildren
@@ -231,18 +220,7 @@ namespace Windows.UI.Xaml.Controls.Primitives
         public UIElement Child
         {
             get { return child; }
-            set
-            {
-                if (child != null)
-                {
-                    Release(child);
-                }
-                child = value;
-                if (child != null)
-                {
-                    Adopt(child);
-                }
-            }
+            set { SetChild(ref child, value); }
         }
 
         public bool IsOpen

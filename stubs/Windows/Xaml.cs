@@ -133,6 +133,20 @@ namespace Windows.UI.Xaml
             child.SetLive(IsLive);
         }
 
+        /// <summary>Puts value in the child slot in place of what it held.</summary>
+        internal void SetChild(ref UIElement child, UIElement value)
+        {
+            if (child != null)
+            {
+                Release(child);
+            }
+            child = value;
+            if (child != null)
+            {
+                Adopt(child);
+            }
+        }
+
         internal static void Release(UIElement child)
         {
             if (child is FrameworkElement element)

@@ -9,7 +9,6 @@ using System.Linq;
 using System.Reflection;
 using System.Xml.Linq;
 using Windows.UI.Xaml.Controls;
-using Windows.UI.Xaml.Controls.Primitives;
 using Windows.UI.Xaml.Media;
 
 namespace Windows.UI.Xaml
@@ -81,12 +80,6 @@ namespace Windows.UI.Xaml
                     case UserControl userControl:
                         userControl.Content = (UIElement)content;
                         break;
-                    case Popup popup:
-                        popup.Child = (UIElement)content;
-                        break;
-                    case ContentControl contentControl:
-                        contentControl.Content = content;
-                        break;
                     default:
                         throw new NotSupportedException(element.Name.LocalName + " takes no content.");
                 }
@@ -96,12 +89,7 @@ namespace Windows.UI.Xaml
         private static object Create(XElement element, FrameworkElement page)
         {
             Type type = null;
-            string ns = element.Name.NamespaceName;
-            if (ns.StartsWith("using:"))
-            {
-                type = page.GetType().Assembly.GetType(ns.Substring(6) + "." + element.Name.LocalName);
-            }
-            else if (element.Name.Namespace == Presentation)
+            if (element.Name.Namespace == Presentation)
             {
                 type = Namespaces.Select(n => typeof(XamlLoader).Assembly.GetType(n + "." + element.Name.LocalName)).FirstOrDefault(t => t != null);
             }
