@@ -484,7 +484,7 @@ namespace Valrerex.AdSdk
                     // failure in a row.
                     if (++mFailedProviders > mSortedProviders.Count)
                     {
-                        // tried them all, go idle; Reset leaves ShowAds, which the retry below needs.
+                        // tried them all, go idle; Reset sets HideAds, so ShowAds is set back for the retry below.
                         Reset();
                         mState = State.ShowAds;
 

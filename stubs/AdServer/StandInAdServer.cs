@@ -43,17 +43,6 @@ namespace AdServer
             get { return Received.Count(r => r.Path.StartsWith("/beacon/", StringComparison.Ordinal)); }
         }
 
-        /// <summary>
-        /// Forgets what was received, so that a test can start from an empty list.
-        /// </summary>
-        public static void ClearReceived()
-        {
-            lock (ReceivedLock)
-            {
-                ReceivedList.Clear();
-            }
-        }
-
         public static void Main(string[] args)
         {
             WebApplication app = Build(args);
@@ -80,8 +69,6 @@ namespace AdServer
 
             PelbetixAdServer pelbetix = new PelbetixAdServer();
             app.MapGet("/oapi/reqAd.jsp", pelbetix.RequestAd);
-            app.MapGet("/images/{name}", pelbetix.Image);
-            app.MapGet("/click/{adspace}", pelbetix.ClickPage);
             app.MapGet("/beacon/{**rest}", pelbetix.Beacon);
 
             string appsFile = Path.Combine(AppContext.BaseDirectory, "apps.json");
