@@ -247,7 +247,9 @@ public class AdManagerTests : IClassFixture<AdSdkGame>
         int before = asked();
 
         await AdSdkGame.Until(() => LogFrom(mark).Any(l => l.EndsWith("(ralvato) Show. TimesShown: 1")), 75);
-        Assert.True(asked() > before);
+        // The manager's refresh asks once; the viewer's own timer does not ask beside it.
+        await Task.Delay(1000);
+        Assert.Equal(before + 1, asked());
         var untilSecondShow = LogFrom(mark).TakeWhile(l => !l.EndsWith("(ralvato) Show. TimesShown: 1"));
         Assert.DoesNotContain(untilSecondShow, l => l.Contains("Created banner"));
     }

@@ -38,7 +38,9 @@ namespace Valrerex.AdSdk {
 				Pub = mPublisherId,
 				Adspace = mAdSpaceId,
 				PopupAd = false,
-				AdInterval = int.MaxValue,
+				// The viewer's longest interval (it takes 10000 to 240000 ms, else 60000), so that
+				// only the manager's refresh asks for the next ad while the provider is shown.
+				AdInterval = 240000,
 				Visibility = Visibility.Collapsed,
 				Width = mWidth,
 				Height = mHeight

@@ -600,8 +600,10 @@ namespace PELBETIX
         public async Task GetAd()
         {
             await cleanUpIsoStore();
-            // A second call replaces the field without disposing the earlier timer.
-            getAdLoop = new Timer(new TimerCallback(adTimer_Tick), new Object(), 0, _adInterval);
+            // A second call replaces the field without disposing the earlier timer. The timer is
+            // started once the field holds it, since a tick that finds the field null does nothing.
+            getAdLoop = new Timer(new TimerCallback(adTimer_Tick), new Object(), Timeout.Infinite, _adInterval);
+            getAdLoop.Change(0, _adInterval);
         }
 
         /// <summary>
