@@ -250,6 +250,8 @@ public class AdManagerTests : IClassFixture<AdSdkGame>
         // The manager's refresh asks once; the viewer's own timer does not ask beside it.
         await Task.Delay(1000);
         Assert.Equal(before + 1, asked());
+        // The refreshed ad is reported once: one showing, so one impression.
+        Assert.DoesNotContain(LogFrom(mark), l => l.EndsWith("(ralvato) Show. TimesShown: 2"));
         var untilSecondShow = LogFrom(mark).TakeWhile(l => !l.EndsWith("(ralvato) Show. TimesShown: 1"));
         Assert.DoesNotContain(untilSecondShow, l => l.Contains("Created banner"));
     }

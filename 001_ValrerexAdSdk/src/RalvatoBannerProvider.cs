@@ -56,6 +56,8 @@ namespace Valrerex.AdSdk {
 		/// after OnClose they hit a null viewer.
 		/// </summary>
 		protected override void OnRefresh() {
+			// The viewer adds a handler on each StartAds, so it is stopped first.
+			mAdViewer.StopAds();
 			mAdViewer.StartAds();
 		}
 		protected override void OnShow() {
