@@ -270,6 +270,31 @@ public class AdManagerTests : IClassFixture<AdSdkGame>
         Assert.Null(await Host.Read(Banner));
         await Network(true);
         await AdSdkGame.Until(() => Banner() is GardelorAdViewer, 10);
+
+        // Hidden again while offline, the banners still wait for the network.
+        int mark = game.Log.Length;
+        await Host.Ui(() => ads.HideBanners());
+        await Network(false);
+        await Host.Ui(() => { ads.HideBanners(); ads.ShowBanners(); });
+        Assert.DoesNotContain(LogFrom(mark), l => l.Contains("Created banner"));
+        await Network(true);
+        await AdSdkGame.Until(() => Banner() is GardelorAdViewer, 10);
+
+        // The network drops before the queued pause runs: the shown banner is paused, then closed.
+        mark = game.Log.Length;
+        await Host.Ui(() => { ads.HideBanners(); NetworkInformation.SetConnected(false); });
+        await AdSdkGame.Until(() => LogFrom(mark).Any(l => l.EndsWith("(ralvato) Close")), 5);
+        Assert.Contains(LogFrom(mark), l => l.EndsWith("(ralvato) Pause"));
+        await Network(true);
+        await Host.Ui(() => ads.ShowBanners());
+        await AdSdkGame.Until(() => Banner() is GardelorAdViewer, 10);
+
+        // The network drops and returns before the queued resume runs: no other banner is resumed.
+        await Host.Ui(() => ads.HideBanners());
+        mark = game.Log.Length;
+        await Host.Ui(() => { ads.ShowBanners(); NetworkInformation.SetConnected(false); NetworkInformation.SetConnected(true); });
+        await AdSdkGame.Until(() => Banner() is GardelorAdViewer, 10);
+        Assert.DoesNotContain(LogFrom(mark), l => l.EndsWith(") Resume"));
     }
 
     [Fact]
@@ -378,6 +403,24 @@ public class AdManagerTests : IClassFixture<AdSdkGame>
         var failed = LogFrom(mark).Where(l => l.Contains("Interstitial") && l.EndsWith("failed.")).Select(l => l.Split(' ')[^2]).ToArray();
         Assert.Equal(new[] { "ralvatoInt", "pubcenterInt", "adduplexInt", "ralvatoInt" }, failed);
         Assert.Equal(1, game.Count("InterstitialLoaded"));
+    }
+
+    [Fact]
+    public async Task Step14b_ASkippedInterstitialMovesTheNextLoadOnEvenBeforeItIsClosed()
+    {
+        await Host.Ui(() => ads.LoadInterstitial());
+        await AdSdkGame.Until(() => game.Count("InterstitialLoaded") == 2, 10);
+        await Host.Ui(() => ads.ShowInterstitial());
+
+        int mark = game.Log.Length;
+        await Host.Ui(() => { ads.SkipAd(AdType.Interstitial); ads.LoadInterstitial(); });
+        await AdSdkGame.Until(() => game.Count("InterstitialLoaded") == 3, 10);
+        Assert.Contains(LogFrom(mark), l => l.EndsWith("Interstitial pubcenterInt failed."));
+        await Host.Ui(() => ads.ShowInterstitial());
+        AdViewer shown = null;
+        await AdSdkGame.Until(() => (shown = VisualTreeHelper.GetOpenPopups(Window.Current).Select(p => p.Child).OfType<AdViewer>()
+            .FirstOrDefault(v => v.Visibility == Visibility.Visible)) != null, 5);
+        await Host.Ui(() => ((Button)shown.FindName("buttonClose")).Tap());
     }
 
     [Fact]

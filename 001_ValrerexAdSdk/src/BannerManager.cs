@@ -187,7 +187,8 @@ namespace Valrerex.AdSdk
                 StopBanners();
                 mState = State.NetworkOff;
             }
-            else
+            // Hidden while offline with no wish for banners, the state stays NetworkOff.
+            else if (mState != State.NetworkOff)
             {
                 // Pausing keeps the current provider and its shown time so StartBanners can resume
                 // instead of creating a new ad.
@@ -258,13 +259,16 @@ namespace Valrerex.AdSdk
                 {
                     Log.Info("Resuming banner {0}.", mCurrentProvider.AdServerId);
 
-                    // Are we resuming an ad?
+                    // Are we resuming an ad? A stop or a failure before the queued work runs
+                    // clears or replaces the current provider; then there is nothing to resume.
+                    BannerProvider provider = mCurrentProvider;
                     RunInUiThread((v) =>
                     {
-                        mCurrentProvider.Resume();
+                        if (provider != mCurrentProvider) { return; }
+                        provider.Resume();
                         // Resumes only the rest of the interval, e.g. 60000 - 45000 ms already
                         // shown = 15000 ms; a negative result is clamped to 0.
-                        int delay = BannerRefreshInterval - mCurrentProvider.GetTimeShown();
+                        int delay = BannerRefreshInterval - provider.GetTimeShown();
                         TimerScheduleNext(delay);
                     });
 
@@ -297,8 +301,10 @@ namespace Valrerex.AdSdk
                 if (mCurrentProvider != null)
                 {
                     // Runs later on the UI thread, so this try only catches errors from queuing
-                    // the work, not from Pause itself.
-                    RunInUiThread((v) => { mCurrentProvider.Pause(); });
+                    // the work, not from Pause itself. The provider is held in a local because a
+                    // stop may clear mCurrentProvider before the queued work runs.
+                    BannerProvider provider = mCurrentProvider;
+                    RunInUiThread((v) => { provider.Pause(); });
                     TimerStop();
                 }
             }
@@ -320,8 +326,11 @@ namespace Valrerex.AdSdk
             {
                 if (mCurrentProvider != null)
                 {
+                    BannerProvider provider = mCurrentProvider;
                     RunInUiThread((v) =>
                     {
+                        // A stop before this runs has already closed the provider.
+                        if (provider != mCurrentProvider) { return; }
                         if (mCurrentProvider.CanRefresh())
                         {
                             Log.Info("Refreshing banner ({0}).", mCurrentProvider.AdServerId);
@@ -368,7 +377,8 @@ namespace Valrerex.AdSdk
                 mCurrentIndex = 0;
             }
             mCurrentProvider = mSortedProviders[mCurrentIndex];
-            RunInUiThread((v) => { mCurrentProvider.Create(); });
+            BannerProvider provider = mCurrentProvider;
+            RunInUiThread((v) => { provider.Create(); });
             Log.Info("Created banner {0}.", mCurrentProvider.AdServerId);
             // Fallback timer: if the provider never reports loaded or failed, the next tick still
             // moves the rotation on.
@@ -420,11 +430,12 @@ namespace Valrerex.AdSdk
         {
             if (mCurrentProvider != null)
             {
+                BannerProvider provider = mCurrentProvider;
                 RunInUiThread((v) =>
                 {
-                    mCurrentProvider.Close();
-                    mCurrentProvider = null;
+                    provider.Close();
                 });
+                mCurrentProvider = null;
 
                 TimerStop();
                 // Leaving ShowAds makes ShowNextBanner and the load or fail callbacks do nothing

@@ -76,6 +76,7 @@ namespace Valrerex.AdSdk {
 			}
 			mAdViewer.StopAds();
 			mAdViewer.NewAdAvailable -= AdViewer_NewAdAvailable;
+			mAdViewer.AdClick -= AdViewer_AdClick;
 			mAdViewer.AdError -= AdViewer_AdError;
 			RemoveControl(mAdViewer);
 			mAdViewer = null;

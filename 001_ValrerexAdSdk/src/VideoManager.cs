@@ -121,11 +121,14 @@ namespace Valrerex.AdSdk
         {
             if (mCurrentProvider != null && mState == State.Showing)
             {
+                // Cleared now, not in the queued work, so a Load made before that work runs
+                // does not reuse a provider that is then taken away.
+                VideoProvider provider = mCurrentProvider;
                 RunInUiThread((IdleDispatchedHandlerArgs v) =>
                 {
-                    mCurrentProvider.Close();
-                    mCurrentProvider = null;
+                    provider.Close();
                 });
+                mCurrentProvider = null;
             }
 
             if (mState == State.Loading)
@@ -140,11 +143,14 @@ namespace Valrerex.AdSdk
         {
             if (mCurrentProvider != null && mState == State.Showing)
             {
+                // Cleared now, not in the queued work, so a Load made before that work runs
+                // does not reuse a provider that is then taken away.
+                VideoProvider provider = mCurrentProvider;
                 RunInUiThread((IdleDispatchedHandlerArgs v) =>
                 {
-                    mCurrentProvider.Close();
-                    mCurrentProvider = null;
+                    provider.Close();
                 });
+                mCurrentProvider = null;
             }
 
             mState = State.Ready;
