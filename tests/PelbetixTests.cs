@@ -110,12 +110,16 @@ public class PelbetixTests : IDisposable
     {
         var ads = new SemaphoreSlim(0);
         var viewer = await StartViewer(ads, v => v.Adspace = 315);
+        GardelorAdViewer idle = null;
+        await Host.Ui(() => page.Children.Add(idle = new GardelorAdViewer { Pub = 1, Adspace = 316 }));
         await Host.Within(ads.WaitAsync());
 
         await Host.Ui(() => Window.Current.SetVisible(false));
         Assert.Equal("stopped", viewer.Status);
         await Host.Ui(() => Window.Current.SetVisible(true));
         Assert.Equal("started", viewer.Status);
+        // A viewer the app never started stays idle.
+        Assert.NotEqual("started", idle.Status);
         await Host.Within(ads.WaitAsync());
         await Host.Ui(() => viewer.StopAds());
     }
@@ -136,6 +140,14 @@ public class PelbetixTests : IDisposable
         await Host.Within(ads.WaitAsync());
         Assert.Contains("&dimension=medrect", LastQuery(304));
         Assert.Contains("304-medrect.png", await Host.Read(() => ((WebView)viewer.FindName("webView")).Html));
+
+        // One ad is one NewAdAvailable, an image ad as well as a text ad.
+        await Task.Delay(500);
+        Assert.Equal(0, ads.CurrentCount);
+        await Host.Ui(() => { viewer.StopAds(); viewer.Format = GardelorAd.FormatRequested.txt; viewer.StartAds(); });
+        await Host.Within(ads.WaitAsync());
+        await Task.Delay(500);
+        Assert.Equal(0, ads.CurrentCount);
         await Host.Ui(() => viewer.StopAds());
     }
 
@@ -161,10 +173,12 @@ public class PelbetixTests : IDisposable
         });
     }
 
+    private const string RichMedia = "<?xml version=\"1.0\"?><response><status>success</status><ads><ad id=\"9\" type=\"RICHMEDIA\"><mediadata>&lt;div/&gt;</mediadata><beacons><beacon>http://adserver.example/beacon/9</beacon></beacons></ad></ads></response>";
+
     [Fact]
     public async Task RichMediaIsNotShownButAskedForAgainAndFiresNoBeacons()
     {
-        using (var reply = new Host.Reply("<?xml version=\"1.0\"?><response><status>success</status><ads><ad id=\"9\" type=\"RICHMEDIA\"><mediadata>&lt;div/&gt;</mediadata><beacons><beacon>http://adserver.example/beacon/9</beacon></beacons></ad></ads></response>"))
+        using (var reply = new Host.Reply(RichMedia))
         {
             // The viewer asks again at once, or, when the reply's own reschedule comes after that,
             // one AdInterval later.
@@ -247,6 +261,51 @@ public class PelbetixTests : IDisposable
     }
 
     [Fact]
+    public async Task InterstitialLoadedAgainWhileAskingIsAnnouncedOnce()
+    {
+        var loaded = new SemaphoreSlim(0);
+        GardelorInterstitialAd interstitial = null;
+        await Host.Ui(() =>
+        {
+            interstitial = new GardelorInterstitialAd { Pub = 1, Adspace = 317 };
+            interstitial.NewAdAvailable += (s, e) => loaded.Release();
+            interstitial.LoadInterstitial();
+            interstitial.LoadInterstitial();
+        });
+
+        await Host.Within(loaded.WaitAsync());
+        await Task.Delay(500);
+        Assert.Equal(0, loaded.CurrentCount);
+        Assert.Single(StandInAdServer.Received, r => r.Query.StartsWith("adspace=317&"));
+        await Host.Ui(() => interstitial.CloseInterstitial());
+    }
+
+    [Fact]
+    public async Task InterstitialRichMediaIsAskedForAgainAndNotAnnounced()
+    {
+        var loaded = new SemaphoreSlim(0);
+        GardelorInterstitialAd interstitial = null;
+        using (var reply = new Host.Reply(RichMedia))
+        {
+            await Host.Ui(() =>
+            {
+                interstitial = new GardelorInterstitialAd { Pub = 1, Adspace = 318 };
+                interstitial.NewAdAvailable += (s, e) => loaded.Release();
+                interstitial.LoadInterstitial();
+            });
+            var deadline = DateTime.Now.AddSeconds(10);
+            while (reply.Paths.Count < 3 && DateTime.Now < deadline)
+            {
+                await Task.Delay(100);
+            }
+            await Host.Ui(() => interstitial.Dispose());
+            Assert.True(reply.Paths.Count >= 3);
+        }
+        await Task.Delay(500);
+        Assert.Equal(0, loaded.CurrentCount);
+    }
+
+    [Fact]
     public async Task InterstitialErrorIsReportedAndOpensNothing()
     {
         var errors = new SemaphoreSlim(0);
@@ -306,6 +365,20 @@ public class PelbetixTests : IDisposable
         ad.LocationUseOK = false;
         await ad.GetInterstitialAd();
         Assert.DoesNotContain("&gps=", LastQuery(311));
+
+        // No fix in time: the ad is still asked for, without a position.
+        Geolocator.SetNoFix(true);
+        try
+        {
+            var noFix = new GardelorAd { Pub = 1, Adspace = 319 };
+            await noFix.GetInterstitialAd();
+            Assert.Equal("success", noFix.Status);
+            Assert.DoesNotContain("&gps=", LastQuery(319));
+        }
+        finally
+        {
+            Geolocator.SetNoFix(false);
+        }
     }
 
     [Fact]
@@ -336,7 +409,8 @@ public class PelbetixTests : IDisposable
     [Theory]
     [InlineData("<?xml version=\"1.0\"?><response><status>success</status><ads><ad id=\"1\" type=\"VIDEO\"><log-id>1</log-id></ad></ads></response>", "Unknown ad type from Ralvato:VIDEO")]
     [InlineData("<response><status>success</status></response>", "Unknown ad type from Ralvato:")]
-    public async Task RepliesOfUnknownTypeOrTooShortToParseGive108(string body, string description)
+    [InlineData("<?xml version=\"1.0\"?><response><status>success</status><ads><ad id=\"2\" type=\"IMG\"><log-id>2</log-id></ad></ads></response>", "no Image url specified in Response XML")]
+    public async Task RepliesOfUnknownTypeTooShortToParseOrAnImageWithoutLinkGive108(string body, string description)
     {
         using (new Host.Reply(body))
         {

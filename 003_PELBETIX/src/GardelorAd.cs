@@ -18,6 +18,7 @@ namespace PELBETIX
     using System.Collections.Generic;
     using Windows.Devices.Geolocation;
     using System.Threading;
+    using System.Globalization;
     using Windows.UI.Core;
 
     /// <summary>
@@ -122,7 +123,7 @@ namespace PELBETIX
         private int _age; //age range of user
         private string _gender; // m or f, male female
         /// <summary>
-        /// Appended to the URL as is, with no encoding.
+        /// Percent-encoded when appended to the URL, as are the city, country, state and zip.
         /// </summary>
         private string _kws; //keyword rhubarb means "Food"
         /// <summary>
@@ -686,18 +687,17 @@ namespace PELBETIX
                 geolocator.DesiredAccuracyInMeters = 50;
                 try
                 {
-                    // Only UnauthorizedAccessException is caught here, so other failures, such as
-                    // a timeout, escape this method.
                     Geoposition position = await geolocator.GetGeopositionAsync(TimeSpan.FromMinutes(5), TimeSpan.FromSeconds(10));
                     Geocoordinate coordinate = position.Coordinate;
                     // Example: 55.66756 and 12.58779 give "55.66756%2C12.58779". The comma is
-                    // already percent-encoded for the query string. Number formatting follows the
-                    // current culture.
-                    _gps = coordinate.Latitude.ToString() + "%2C" + coordinate.Longitude.ToString();
+                    // already percent-encoded for the query string. The numbers are written with a
+                    // decimal point whatever the device's culture.
+                    _gps = coordinate.Latitude.ToString(CultureInfo.InvariantCulture) + "%2C" + coordinate.Longitude.ToString(CultureInfo.InvariantCulture);
                 }
-                catch (UnauthorizedAccessException)
+                catch (Exception)
                 {
-                    // location access was denied, request continues without position
+                    // location access was denied or no position came in time, request continues
+                    // without a new position
                 }
             }
 
@@ -716,6 +716,7 @@ namespace PELBETIX
             _actionTarget = String.Empty;
             _actionType = String.Empty;
             _adText = String.Empty;
+            _mediaData = String.Empty;
             _errorCode = String.Empty;
             _errorDescription = String.Empty;
             beacons.Clear();
@@ -803,7 +804,7 @@ namespace PELBETIX
             }
             if (_kws != String.Empty && _kws != null)
             {
-                GardelorURLRequest.Append("&kws=" + _kws);
+                GardelorURLRequest.Append("&kws=" + System.Uri.EscapeDataString(_kws));
             }
             if (_qs != String.Empty && _qs != null)
             {
@@ -811,15 +812,15 @@ namespace PELBETIX
             }
             if (_city != String.Empty && _city != null)
             {
-                GardelorURLRequest.Append("&city=" + _city);
+                GardelorURLRequest.Append("&city=" + System.Uri.EscapeDataString(_city));
             }
             if (_country != String.Empty && _country != null)
             {
-                GardelorURLRequest.Append("&country=" + _country);
+                GardelorURLRequest.Append("&country=" + System.Uri.EscapeDataString(_country));
             }
             if (_countrycode != String.Empty && _countrycode != null)
             {
-                GardelorURLRequest.Append("&countrycode=" + _countrycode);
+                GardelorURLRequest.Append("&countrycode=" + System.Uri.EscapeDataString(_countrycode));
             }
             // The GPS value is sent only while location use is allowed, even if it was set
             // earlier.
@@ -829,11 +830,11 @@ namespace PELBETIX
             }
             if (_state != String.Empty && _state != null)
             {
-                GardelorURLRequest.Append("&state=" + _state);
+                GardelorURLRequest.Append("&state=" + System.Uri.EscapeDataString(_state));
             }
             if (_zip != String.Empty && _zip != null)
             {
-                GardelorURLRequest.Append("&zip=" + _zip);
+                GardelorURLRequest.Append("&zip=" + System.Uri.EscapeDataString(_zip));
             }
             if (_portrait == true) //true if app in portrait mode, false if landscape
             {
@@ -1083,7 +1084,7 @@ namespace PELBETIX
             // type (for example after an unparsed reply) reaches the unknown-type branch.
             if (_adType == "IMG")
             {
-                // An IMG ad without a link is logged, and the app is not notified on this path.
+                // An IMG ad without a link is logged and reported to the app as error 108.
                 if (_link == String.Empty)
                 {
                     string inEx = "";
@@ -1092,6 +1093,10 @@ namespace PELBETIX
                         inEx = doc.ToString();
                     }
                     PELBETIX.Infrastructure.ErrorLog.PutError("no Image url specified in Response XML", "", "", inEx, this);
+                    _status = "error";
+                    _errorCode = "108";
+                    _errorDescription = "no Image url specified in Response XML";
+                    notifyUser();
                 }
                 else
                 {
@@ -1267,7 +1272,7 @@ catch (Exception e)
                 StorageFolder fetchFolder = await ApplicationData.Current.LocalFolder.CreateFolderAsync(PELBETIX.Infrastructure.Globals.appPath, CreationCollisionOption.OpenIfExists);
                 StorageFile imageFile = await fetchFolder.GetFileAsync(_adImageFileName);
 
-                InMemoryRandomAccessStream randomAccessStream = new InMemoryRandomAccessStream();
+                using (InMemoryRandomAccessStream randomAccessStream = new InMemoryRandomAccessStream())
                 using (var myImage = await imageFile.OpenReadAsync())
                 {
                     // The file is first copied into memory. The copy leaves the position at the

@@ -77,7 +77,7 @@ namespace PELBETIX
         
         private string _background = "Theme";
 
-        private string _status = "stopped";
+        private string _status = "";
 
         public string contentType;
         public double imageHeight;
@@ -572,20 +572,8 @@ namespace PELBETIX
                             this.textBlockText.Text = gardelorAd.AdText;
                             
                             showAd();
-
-                            if (NewAdAvailable != null)
-                            {
-                                EventArgs ex = new EventArgs();
-                                this.NewAdAvailable(this, e);
-                            }
                         }
                         #endregion
-                    }
-
-                    if (NewAdAvailable != null)
-                    {
-                        EventArgs ex = new EventArgs();
-                        this.NewAdAvailable(this, e);
                     }
                 }
             }
@@ -676,7 +664,7 @@ namespace PELBETIX
 
                 if (AdClick != null)
                 {
-                    Object o = new Object();
+                    Object o = this;
                     EventArgs ex = new EventArgs();
                     this.AdClick(o, ex);
                 }

@@ -425,7 +425,7 @@ namespace PELBETIX
                 }
             }
         }
-        private string _status = "stopped";
+        private string _status = "";
         public string Status
         {
             get { return _status; }
@@ -635,17 +635,6 @@ namespace PELBETIX
                             textBlockText.Inlines.Clear();
                             textBlockText.Text = gardelorAd.AdText;
                             showAd();
-                            
-                      
-                            // Text ads raise NewAdAvailable twice, once before the type check and
-                            // again here, so subscribers see two notifications for each text ad.
-                            if (NewAdAvailable != null)    //Raise New Ad Event
-                                {
-                                    EventArgs args = new EventArgs();
-                                    NewAdAvailable(this, e);
-                                }
-                            
-                           
                         }
                     }
                 }
@@ -728,7 +717,7 @@ namespace PELBETIX
 
             if (AdClick != null)
             {
-                object senderObject = new object();
+                object senderObject = this;
                 EventArgs eventArgs = new EventArgs();
                 AdClick(senderObject, eventArgs); //Raise an AdClick event
             }

@@ -467,6 +467,8 @@ namespace PELBETIX
                 gardelorAd = new GardelorAd();
             }
 
+            // Removed first, so a call while a request is in progress does not add a second one.
+            gardelorAd.NewAdAvailable -= new GardelorAd.OnNewAdAvailable(gardelorAd_NewAdAvailable);
             gardelorAd.NewAdAvailable += new GardelorAd.OnNewAdAvailable(gardelorAd_NewAdAvailable);
 
             gardelorAd.Adspace = this._adspace;
@@ -647,7 +649,7 @@ namespace PELBETIX
         {
             if (adClickHandler != null)
             {
-                object eventSender = new object();
+                object eventSender = this;
                 var eventArgs = new EventArgs();
                 adClickHandler.Invoke(eventSender, eventArgs);
             }
@@ -738,6 +740,7 @@ namespace PELBETIX
             {
                 adClickPopup.Closed -= adClickPopup_Closed;
             }
+            HardwareButtons.BackPressed -= HardwareButtons_BackPressed;
         }
 
         void page_BackKeyPress(object sender, CancelEventArgs e)
@@ -774,9 +777,14 @@ namespace PELBETIX
                     if (newAdAvailableHandler != null)
                     {
                         // Preloading has to finish before subscribers are told, so a subscriber
-                        // that calls ShowInterstitial straight away finds the viewer in place.
+                        // that calls ShowInterstitial straight away finds the viewer in place. A
+                        // rich media ad builds no viewer and asks again, so they are told then.
+                        string adType = gardelorAd.AdType;
                         PreloadInterstitial();
-                        newAdAvailableHandler.Invoke(this, e);
+                        if (adType != "RICHMEDIA")
+                        {
+                            newAdAvailableHandler.Invoke(this, e);
+                        }
                     }
                 }
             }

@@ -189,6 +189,8 @@ namespace Windows.Devices.Geolocation
     {
         private static Geocoordinate position;
 
+        private static bool noFix;
+
         public uint? DesiredAccuracyInMeters { get; set; }
 
         /// <summary>The user allows location and the device has a fix (host side).</summary>
@@ -197,8 +199,18 @@ namespace Windows.Devices.Geolocation
             position = new Geocoordinate(latitude, longitude);
         }
 
+        /// <summary>The device gets no fix within the timeout (host side).</summary>
+        public static void SetNoFix(bool value)
+        {
+            noFix = value;
+        }
+
         public Task<Geoposition> GetGeopositionAsync(TimeSpan maximumAge, TimeSpan timeout)
         {
+            if (noFix)
+            {
+                throw new TimeoutException("This operation returned because the timeout period expired.");
+            }
             if (position == null)
             {
                 throw new UnauthorizedAccessException("Access to location is denied.");

@@ -24,7 +24,7 @@ namespace PELBETIX.Infrastructure
 
             // A new client per call, so the user-agent header added below is never added twice to
             // the same client.
-            HttpClient httpClient = new HttpClient();
+            using (HttpClient httpClient = new HttpClient())
             {
 
                 HttpResponseMessage httpResponse = null;
@@ -165,7 +165,7 @@ namespace PELBETIX.Infrastructure
             gardelorAd.errorMessage2 = "";
             gardelorAd.errorMessage3 = "";
 
-            HttpClient httpClient = new HttpClient();
+            using (HttpClient httpClient = new HttpClient())
             {
 
                 HttpResponseMessage httpResponse = null;
