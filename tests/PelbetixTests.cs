@@ -176,13 +176,14 @@ public class PelbetixTests : IDisposable
     private const string RichMedia = "<?xml version=\"1.0\"?><response><status>success</status><ads><ad id=\"9\" type=\"RICHMEDIA\"><mediadata>&lt;div/&gt;</mediadata><beacons><beacon>http://adserver.example/beacon/9</beacon></beacons></ad></ads></response>";
 
     [Fact]
-    public async Task RichMediaIsNotShownButAskedForAgainAndFiresNoBeacons()
+    public async Task RichMediaIsNotShownNorAnnouncedButAskedForAgainAndFiresNoBeacons()
     {
         using (var reply = new Host.Reply(RichMedia))
         {
             // The viewer asks again at once, or, when the reply's own reschedule comes after that,
             // one AdInterval later.
-            var viewer = await StartViewer(new SemaphoreSlim(0), v => { v.Adspace = 306; v.AdInterval = 10000; });
+            var announced = new SemaphoreSlim(0);
+            var viewer = await StartViewer(announced, v => { v.Adspace = 306; v.AdInterval = 10000; });
             var deadline = DateTime.Now.AddSeconds(15);
             while (reply.Paths.Count(p => p == "/oapi/reqAd.jsp") < 2 && DateTime.Now < deadline)
             {
@@ -193,6 +194,7 @@ public class PelbetixTests : IDisposable
 
             Assert.True(reply.Paths.Count(p => p == "/oapi/reqAd.jsp") >= 2);
             Assert.DoesNotContain(reply.Paths, p => p.StartsWith("/beacon"));
+            Assert.Equal(0, announced.CurrentCount);
             Assert.Equal(Visibility.Visible, await Host.Read(() => ((WebView)viewer.FindName("webView")).Visibility));
             Assert.Null(await Host.Read(() => ((WebView)viewer.FindName("webView")).Html));
         }

@@ -507,7 +507,9 @@ namespace PELBETIX
                     {
                         this.adClickThruUri = gardelorAd.Uri;
 
-                        if (NewAdAvailable != null)
+                        // A rich media ad is not shown (it is asked for again below), so it is not
+                        // announced.
+                        if (NewAdAvailable != null && gardelorAd.AdType != "RICHMEDIA")
                         {
                             EventArgs ex = new EventArgs();
                             this.NewAdAvailable(this, e);

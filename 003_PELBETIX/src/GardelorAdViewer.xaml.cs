@@ -593,7 +593,9 @@ namespace PELBETIX
 
                         adClickThruUri = gardelorAd.Uri;
 
-                        if (NewAdAvailable != null)    //Raise New Ad Event
+                        // A rich media ad is not shown (it is asked for again below), so it is not
+                        // announced.
+                        if (NewAdAvailable != null && gardelorAd.AdType != "RICHMEDIA")    //Raise New Ad Event
                         {
                             EventArgs args = new EventArgs();
                             NewAdAvailable(this, e);
