@@ -141,6 +141,15 @@ public class AdManagerTests : IClassFixture<AdSdkGame>
         return BannerLayer().Children.OfType<Control>().FirstOrDefault(c => c.Visibility == Visibility.Visible);
     }
 
+    /// <summary>Waits for an interstitial on screen, and returns its view.</summary>
+    private static async Task<AdViewer> InterstitialOnScreen()
+    {
+        AdViewer shown = null;
+        await AdSdkGame.Until(() => (shown = VisualTreeHelper.GetOpenPopups(Window.Current).Select(p => p.Child).OfType<AdViewer>()
+            .FirstOrDefault(v => v.Visibility == Visibility.Visible)) != null, 5);
+        return shown;
+    }
+
     private static Task Network(bool on)
     {
         return Host.Ui(() => NetworkInformation.SetConnected(on));
@@ -378,9 +387,7 @@ public class AdManagerTests : IClassFixture<AdSdkGame>
         Assert.Contains("adduplexInt", failed[1]);
 
         await Host.Ui(() => ads.ShowInterstitial());
-        AdViewer shown = null;
-        await AdSdkGame.Until(() => (shown = VisualTreeHelper.GetOpenPopups(Window.Current).Select(p => p.Child).OfType<AdViewer>()
-            .FirstOrDefault(v => v.Visibility == Visibility.Visible)) != null, 5);
+        AdViewer shown = await InterstitialOnScreen();
         Assert.Equal(1, game.Count("InterstitialLoaded"));
         await Host.Ui(() => ((Button)shown.FindName("buttonClose")).Tap());
         await AdSdkGame.Until(() => game.Count("InterstitialFinished") == 1, 5);
@@ -417,9 +424,7 @@ public class AdManagerTests : IClassFixture<AdSdkGame>
         await AdSdkGame.Until(() => game.Count("InterstitialLoaded") == 3, 10);
         Assert.Contains(LogFrom(mark), l => l.EndsWith("Interstitial pubcenterInt failed."));
         await Host.Ui(() => ads.ShowInterstitial());
-        AdViewer shown = null;
-        await AdSdkGame.Until(() => (shown = VisualTreeHelper.GetOpenPopups(Window.Current).Select(p => p.Child).OfType<AdViewer>()
-            .FirstOrDefault(v => v.Visibility == Visibility.Visible)) != null, 5);
+        AdViewer shown = await InterstitialOnScreen();
         await Host.Ui(() => ((Button)shown.FindName("buttonClose")).Tap());
     }
 

@@ -295,13 +295,8 @@ public class PelbetixTests : IDisposable
                 interstitial.NewAdAvailable += (s, e) => loaded.Release();
                 interstitial.LoadInterstitial();
             });
-            var deadline = DateTime.Now.AddSeconds(10);
-            while (reply.Paths.Count < 3 && DateTime.Now < deadline)
-            {
-                await Task.Delay(100);
-            }
+            await AdSdkGame.Until(() => reply.Paths.Count >= 3, 10);
             await Host.Ui(() => interstitial.Dispose());
-            Assert.True(reply.Paths.Count >= 3);
         }
         await Task.Delay(500);
         Assert.Equal(0, loaded.CurrentCount);
