@@ -1156,9 +1156,6 @@ catch (Exception e)
                     StorageFolder localFolder = ApplicationData.Current.LocalFolder;
                     StorageFolder appFolder = await localFolder.CreateFolderAsync(PELBETIX.Infrastructure.Globals.appPath, CreationCollisionOption.OpenIfExists);
 
-                    // The cast to int assumes images smaller than 2 GB. The value is not used
-                    // further.
-                    int length = (int)returnStream.Length;
                     _imageOK = false;
 
                     _adImageFileNameSuffix = "";
@@ -1280,9 +1277,6 @@ catch (Exception e)
                     await RandomAccessStream.CopyAsync(myImage, randomAccessStream);
                     randomAccessStream.Seek(0);
                     await _adImage.SetSourceAsync(randomAccessStream);
-
-                    int height = _adImage.PixelHeight; //testing to verify image loaded OK
-                    int width = _adImage.PixelWidth;  // navigates to event handler, ImageOpened 
                 }
             }
             catch (Exception e)
@@ -1314,9 +1308,7 @@ catch (Exception e)
             {
                 if (getAdErrorHandler != null && _status == "error")
                 {
-                    Object o = new object();
-                    EventArgs args = new EventArgs();
-                    getAdErrorHandler(o, _errorCode, _errorDescription);
+                    getAdErrorHandler(new object(), _errorCode, _errorDescription);
                 }
                 else if (newAdAvailableHandler != null)
                 {

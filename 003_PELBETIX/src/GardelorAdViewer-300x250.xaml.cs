@@ -511,7 +511,6 @@ namespace PELBETIX
                         // announced.
                         if (NewAdAvailable != null && gardelorAd.AdType != "RICHMEDIA")
                         {
-                            EventArgs ex = new EventArgs();
                             this.NewAdAvailable(this, e);
                         }
                         
@@ -532,7 +531,7 @@ namespace PELBETIX
                                     "</head>" +
                                     "<body>" +
                                         "<div id='ImageAd' " + "style=\"" + "max-width:100%; max-height:100%" + "\"" + ">" +
-                                            "<img src='" + WebUtility.HtmlEncode(Convert.ToString(gardelorAd.AdImageUri)) + " '" + "width=" + "100%'" + " />" +
+                                            "<img src='" + WebUtility.HtmlEncode(gardelorAd.AdImageUri) + " '" + "width=" + "100%'" + " />" +
                                         "</div>" +
                                     "</body>" +
                                 "</html>");
@@ -549,9 +548,6 @@ namespace PELBETIX
                         #region RICHMEDIA
                         else if (gardelorAd.AdType == "RICHMEDIA") // RICHMEDIA
                         {
-                            // get the media content
-                            string media = gardelorAd.MediaData;
-                            
                             // now clean-up the main ad service
                             gardelorAd.Dispose();
 
@@ -666,9 +662,7 @@ namespace PELBETIX
 
                 if (AdClick != null)
                 {
-                    Object o = this;
-                    EventArgs ex = new EventArgs();
-                    this.AdClick(o, ex);
+                    this.AdClick(this, new EventArgs());
                 }
 
                 // The popup opens only when the current ad supplied a click-through URI. After an
@@ -815,7 +809,7 @@ namespace PELBETIX
         void HardwareButtons_BackPressed(object sender, Windows.Phone.UI.Input.BackPressedEventArgs e)
         {
             //if the ad click through popup is opened, we need to close it when the WP8.1 hardware back button is pressed
-            if (this.adClickPopup != null && (bool)adClickPopup.IsOpen)
+            if (this.adClickPopup != null && adClickPopup.IsOpen)
             {
                 adClickPopup.IsOpen = false;
                 // Marking the press as handled keeps the back button from also navigating away

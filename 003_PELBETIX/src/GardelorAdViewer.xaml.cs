@@ -597,7 +597,6 @@ namespace PELBETIX
                         // announced.
                         if (NewAdAvailable != null && gardelorAd.AdType != "RICHMEDIA")    //Raise New Ad Event
                         {
-                            EventArgs args = new EventArgs();
                             NewAdAvailable(this, e);
                         }
                         if (gardelorAd.AdType == "IMG") // image
@@ -606,7 +605,7 @@ namespace PELBETIX
                                 // than by imageAdImage, which stays collapsed; the URI is
                                 // HTML-encoded so quotes or angle brackets in it cannot break out
                                 // of the src attribute.
-                                webView.NavigateToString("<html><head><META name=\"viewport\" content=\"width=100% height=100%\" \"user-scalable=no\"/><style type=\"text/css\"> * {   margin: 0px;   padding: 0px; overflow:hidden;}</style></head><body><div id='ImageAd' style=\"max-width:100%; max-height:100%\"><img src='" + System.Net.WebUtility.HtmlEncode(Convert.ToString(gardelorAd.AdImageUri)) + " 'width=100%' /></div></body></html>");
+                                webView.NavigateToString("<html><head><META name=\"viewport\" content=\"width=100% height=100%\" \"user-scalable=no\"/><style type=\"text/css\"> * {   margin: 0px;   padding: 0px; overflow:hidden;}</style></head><body><div id='ImageAd' style=\"max-width:100%; max-height:100%\"><img src='" + System.Net.WebUtility.HtmlEncode(gardelorAd.AdImageUri) + " 'width=100%' /></div></body></html>");
                                 textPanel.Background = this.Background;
                                 textPanel.Visibility = Visibility.Collapsed;
                                 imageAdImage.Visibility = Visibility.Collapsed;
@@ -619,8 +618,6 @@ namespace PELBETIX
                         }
                         else if (gardelorAd.AdType == "RICHMEDIA")
                         {
-                            
-                            string htmlAdtag = gardelorAd.MediaData;
                             // Rich media ads are not displayed; the current ad is dropped and
                             // another is requested right away, so only IMG and text ads ever reach
                             // the screen.
@@ -719,9 +716,7 @@ namespace PELBETIX
 
             if (AdClick != null)
             {
-                object senderObject = this;
-                EventArgs eventArgs = new EventArgs();
-                AdClick(senderObject, eventArgs); //Raise an AdClick event
+                AdClick(this, new EventArgs()); //Raise an AdClick event
             }
 
             // An empty URI means there is nothing to open, which is the case after an error or

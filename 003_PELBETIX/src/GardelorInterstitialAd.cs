@@ -649,9 +649,7 @@ namespace PELBETIX
         {
             if (adClickHandler != null)
             {
-                object eventSender = this;
-                var eventArgs = new EventArgs();
-                adClickHandler.Invoke(eventSender, eventArgs);
+                adClickHandler.Invoke(this, new EventArgs());
             }
 
             // With an empty Uri, a tap only raises AdClick and no page is opened.
@@ -719,11 +717,10 @@ namespace PELBETIX
         {
             DisplayInformation.AutoRotationPreferences = DisplayOrientations.None;
             interstitialAdPopup.IsOpen = false;
-            EventArgs interstitialAdClosedTapEventArgs = new EventArgs();
 
             if (adClosedHandler != null)
             {
-                adClosedHandler.Invoke(this, interstitialAdClosedTapEventArgs);
+                adClosedHandler.Invoke(this, new EventArgs());
             }
         }
 

@@ -75,17 +75,6 @@ namespace PELBETIX.Infrastructure
                             // is never left empty after a read.
                             gardelorAd.returnContentType = "application/octet-stream";
                         }
-
-                        bool cRead;
-                        bool cSeek;
-                        bool cTimeout;
-                        long cLength;
-                        long cPosition;
-                        cRead = gardelorAd.returnStream.CanRead;
-                        cSeek = gardelorAd.returnStream.CanSeek;
-                        cTimeout = gardelorAd.returnStream.CanTimeout;
-                        cLength = gardelorAd.returnStream.Length;
-                        cPosition = gardelorAd.returnStream.Position;
                   }
                   catch (WebException wex)
                   {
@@ -132,19 +121,6 @@ namespace PELBETIX.Infrastructure
                     // either way and must check the error fields and returnStream themselves.
                     if (NewFileAvailable != null)
                     {
-                            if (gardelorAd.returnStream != null)
-                            {
-                                bool hRead;
-                                bool hSeek;
-                                bool hTimeout;
-                                long hLength;
-                                long hPosition;
-                                hRead = gardelorAd.returnStream.CanRead;
-                                hSeek = gardelorAd.returnStream.CanSeek;
-                                hTimeout = gardelorAd.returnStream.CanTimeout;
-                                hLength = gardelorAd.returnStream.Length;
-                                hPosition = gardelorAd.returnStream.Position;
-                            }
                             NewFileAvailable();
                     }
                   }
@@ -186,7 +162,7 @@ namespace PELBETIX.Infrastructure
 
                         // Reading the body lets the whole response arrive before the response is
                         // disposed in finally.
-                        string tmpString = await httpResponse.Content.ReadAsStringAsync();
+                        await httpResponse.Content.ReadAsStringAsync();
                     }
                     catch (WebException wex)
                     {

@@ -10,8 +10,7 @@ namespace PELBETIX.Infrastructure
 
         public static bool Initialize()
         {
-          bool flag = true;
-          return flag;
+          return true;
         }
 
 
@@ -29,16 +28,16 @@ namespace PELBETIX.Infrastructure
                     string now1 = string.Format("{0:yyyy-MM-dd HH:mm:ss.ffffff}", DateTime.Now);
 
                     StringBuilder text1 = new StringBuilder();
-                    text1.Append((string)(" "));
+                    text1.Append(" ");
                     // The leading space and the blank lines keep the Pub, Adspace, Error, Reason
                     // and Response sections apart.
-                    text1.Append((string)("GARDELOR Error " + now1 + " - " + Globals.MyFullName + "\r\n\r\n"));
-                    text1.Append((string)("Pub:" + gardelorAd.Pub + "\r\n"));
-                    text1.Append((string)("Adspace:" + gardelorAd.Adspace + "\r\n\r\n"));
+                    text1.Append("GARDELOR Error " + now1 + " - " + Globals.MyFullName + "\r\n\r\n");
+                    text1.Append("Pub:" + gardelorAd.Pub + "\r\n");
+                    text1.Append("Adspace:" + gardelorAd.Adspace + "\r\n\r\n");
 
-                    text1.Append((string)("Error: " + Error + "\r\n\r\n"));
-                    text1.Append((string)("Reason: " + Reason + "\r\n\r\n"));
-                    text1.Append((string)("Response: " + Response + "\r\n\r\n"));
+                    text1.Append("Error: " + Error + "\r\n\r\n");
+                    text1.Append("Reason: " + Reason + "\r\n\r\n");
+                    text1.Append("Response: " + Response + "\r\n\r\n");
 
                     // The XML is optional and is appended raw, with no label.
                     if (sXML != null)
@@ -46,7 +45,7 @@ namespace PELBETIX.Infrastructure
                         text1.Append(sXML);
                     }
 
-                    text1.Append((string)(" "));            
+                    text1.Append(" ");            
 
                     System.Diagnostics.Debug.WriteLine(text1.ToString());
                 }

@@ -1,7 +1,6 @@
 namespace PELBETIX.Infrastructure
 {
     using System;
-    using System.Linq;
     using System.Reflection;
     using Windows.Security.ExchangeActiveSyncProvisioning;
     using Windows.Security.Cryptography;
@@ -62,7 +61,6 @@ namespace PELBETIX.Infrastructure
           var packageSpecificToken = HardwareIdentification.GetPackageSpecificToken(null);
           var hardwareId = packageSpecificToken.Id;
           var hardwareIdBytes = hardwareId.ToArray();
-          var iter = hardwareIdBytes.Select(b => b.ToString()).Aggregate((b, next) => b + "," + next);
           DeviceIDhexString = BitConverter.ToString(hardwareIdBytes);
           
           ErrorLog.Initialize();
