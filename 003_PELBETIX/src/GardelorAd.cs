@@ -963,8 +963,8 @@ namespace PELBETIX
                                 {
                                     if (adsresults.Name.LocalName == "ad")
                                     {
-                                        IEnumerable<XAttribute> uidInfo = adsresults.Attributes();
-                                        foreach (XAttribute attribute in uidInfo)
+                                        IEnumerable<XAttribute> adAttributes = adsresults.Attributes();
+                                        foreach (XAttribute attribute in adAttributes)
                                         {
                                             if (attribute.Name.LocalName == "id")
                                             {
@@ -1034,8 +1034,8 @@ namespace PELBETIX
                                             }
                                             else if (ad.Name.LocalName == "beacons")
                                             {
-                                                IEnumerable<XElement> liebe = ad.Elements();
-                                                foreach (XElement beaconL in liebe)
+                                                IEnumerable<XElement> beaconElements = ad.Elements();
+                                                foreach (XElement beaconL in beaconElements)
                                                 {
                                                     if (beaconL.Name.LocalName == "beacon")
                                                     {

@@ -476,18 +476,18 @@ namespace PELBETIX
                         // the new two-run message is shown.
                         this.textBlockText.Inlines.Clear();
 
-                        Run run1 = new Run();   // for an error
-                        Run run2 = new Run();   // for an error
-                        run1.Text = "Error Code: " + gardelorAd.ErrorCode + Environment.NewLine;
-                        run2.Text = gardelorAd.ErrorDescription;
+                        Run runCode = new Run();   // for an error
+                        Run runDes = new Run();   // for an error
+                        runCode.Text = "Error Code: " + gardelorAd.ErrorCode + Environment.NewLine;
+                        runDes.Text = gardelorAd.ErrorDescription;
 
                         this.imageAdImage.Visibility = Visibility.Collapsed;
                         this.textPanel.Background = this.Background;
                         this.textPanel.Visibility = Visibility.Visible;
                         this.webView.Visibility = Visibility.Collapsed;
 
-                        this.textBlockText.Inlines.Add(run1);
-                        this.textBlockText.Inlines.Add(run2);
+                        this.textBlockText.Inlines.Add(runCode);
+                        this.textBlockText.Inlines.Add(runDes);
                     }
                 }
 

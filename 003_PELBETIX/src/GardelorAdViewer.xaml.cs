@@ -675,9 +675,9 @@ namespace PELBETIX
                     {
                         lowerAd.Begin();
                     });
-                // Change(-1, -1) disables the timer so the lower animation runs at most once per
-                // shown ad.
-                animationTimer.Change(-1, -1);
+                // Change(Timeout.Infinite, Timeout.Infinite) disables the timer so the lower
+                // animation runs at most once per shown ad.
+                animationTimer.Change(Timeout.Infinite, Timeout.Infinite);
             }
             catch (Exception e)
             {

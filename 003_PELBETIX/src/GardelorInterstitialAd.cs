@@ -603,7 +603,7 @@ namespace PELBETIX
                 }
             }
             adViewer.ButtonCloseTap += new AdViewer.OnButtonCloseTap(buttonCloseAd_Tap);
-            adViewer.ImageAdImageTap += new AdViewer.OnImageAdImageTap(imageInterstitialAdIMage_Tap);
+            adViewer.ImageAdImageTap += new AdViewer.OnImageAdImageTap(imageInterstitialAdImage_Tap);
             adViewer.TextBlockMessageTap += new AdViewer.OnTextBlockMessageTap(adViewer_TextBlockMessageTap);
             // The popup is opened while its content is collapsed. This keeps the ad ready without
             // covering the page until ShowInterstitial makes it visible.
@@ -635,7 +635,7 @@ namespace PELBETIX
             }
         }
 
-        private void imageInterstitialAdIMage_Tap(object sender, TappedRoutedEventArgs e)
+        private void imageInterstitialAdImage_Tap(object sender, TappedRoutedEventArgs e)
         {
             showClickThruAd();
         }

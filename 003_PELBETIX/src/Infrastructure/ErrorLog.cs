@@ -25,29 +25,29 @@ namespace PELBETIX.Infrastructure
                 if (gardelorAd.Debug == true)
                 {
                     // Local time with microseconds, for example "2024-01-31 13:05:09.123456".
-                    string now1 = string.Format("{0:yyyy-MM-dd HH:mm:ss.ffffff}", DateTime.Now);
+                    string now = string.Format("{0:yyyy-MM-dd HH:mm:ss.ffffff}", DateTime.Now);
 
-                    StringBuilder text1 = new StringBuilder();
-                    text1.Append(" ");
+                    StringBuilder text = new StringBuilder();
+                    text.Append(" ");
                     // The leading space and the blank lines keep the Pub, Adspace, Error, Reason
                     // and Response sections apart.
-                    text1.Append("GARDELOR Error " + now1 + " - " + Globals.MyFullName + "\r\n\r\n");
-                    text1.Append("Pub:" + gardelorAd.Pub + "\r\n");
-                    text1.Append("Adspace:" + gardelorAd.Adspace + "\r\n\r\n");
+                    text.Append("GARDELOR Error " + now + " - " + Globals.MyFullName + "\r\n\r\n");
+                    text.Append("Pub:" + gardelorAd.Pub + "\r\n");
+                    text.Append("Adspace:" + gardelorAd.Adspace + "\r\n\r\n");
 
-                    text1.Append("Error: " + Error + "\r\n\r\n");
-                    text1.Append("Reason: " + Reason + "\r\n\r\n");
-                    text1.Append("Response: " + Response + "\r\n\r\n");
+                    text.Append("Error: " + Error + "\r\n\r\n");
+                    text.Append("Reason: " + Reason + "\r\n\r\n");
+                    text.Append("Response: " + Response + "\r\n\r\n");
 
                     // The XML is optional and is appended raw, with no label.
                     if (sXML != null)
                     {
-                        text1.Append(sXML);
+                        text.Append(sXML);
                     }
 
-                    text1.Append(" ");            
+                    text.Append(" ");            
 
-                    System.Diagnostics.Debug.WriteLine(text1.ToString());
+                    System.Diagnostics.Debug.WriteLine(text.ToString());
                 }
 
             }
