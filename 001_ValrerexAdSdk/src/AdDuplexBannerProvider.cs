@@ -90,7 +90,7 @@ namespace Valrerex.AdSdk
         }
         internal override string AdServerId
         {
-            get { return InterstitialProviders.AdDuplexServerId(AdType.Banner); }
+            get { return AdServerIds.AdDuplexServerId(AdType.Banner); }
         }
 
         internal override bool IsVisible()

@@ -36,7 +36,7 @@ namespace Valrerex.AdSdk {
 			mFullscreenAd.LoadAd();
 		}
 		internal override string AdServerId {
-			get { return InterstitialProviders.AdDuplexServerId(AdType.Interstitial); }
+			get { return AdServerIds.AdDuplexServerId(AdType.Interstitial); }
 		}
 		internal override void Show() {
 			// Show does nothing when no fresh ad is waiting, and nothing is reported in that case.

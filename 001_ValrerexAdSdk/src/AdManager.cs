@@ -141,18 +141,18 @@ namespace Valrerex.AdSdk
         private string mDefaultBannerProviderPriority = String.Join(",", new [] 
         { 
             // Provider priority list for {{{Banner}}}
-            InterstitialProviders.PubcenterServerId(AdType.Banner),
-            InterstitialProviders.RalvatoServerId(AdType.Banner),
-            InterstitialProviders.AdDuplexServerId(AdType.Banner) 
+            AdServerIds.PubcenterServerId(AdType.Banner),
+            AdServerIds.RalvatoServerId(AdType.Banner),
+            AdServerIds.AdDuplexServerId(AdType.Banner) 
         });
         private string mDefaultInterstitialProviderPriority = String.Join(",", new [] 
         { 
             // Provider priority list for {{{Interstitial}}}
-            InterstitialProviders.RalvatoServerId(AdType.Interstitial),
-            InterstitialProviders.PubcenterServerId(AdType.Interstitial),
-            InterstitialProviders.AdDuplexServerId(AdType.Interstitial),
+            AdServerIds.RalvatoServerId(AdType.Interstitial),
+            AdServerIds.PubcenterServerId(AdType.Interstitial),
+            AdServerIds.AdDuplexServerId(AdType.Interstitial),
         });
-        private string mDefaultVideoProviderPriority = InterstitialProviders.PubcenterServerId(AdType.Video);
+        private string mDefaultVideoProviderPriority = AdServerIds.PubcenterServerId(AdType.Video);
 
         private bool mUseStaging;
 

@@ -74,7 +74,7 @@ namespace Valrerex.AdSdk
 
         internal override string AdServerId
         {
-            get { return InterstitialProviders.PubcenterServerId(AdType.Banner); }
+            get { return AdServerIds.PubcenterServerId(AdType.Banner); }
         }
 
         internal override bool IsVisible()

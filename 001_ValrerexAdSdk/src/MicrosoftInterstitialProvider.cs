@@ -61,7 +61,7 @@ namespace Valrerex.AdSdk
         {
             get
             {
-                return InterstitialProviders.PubcenterServerId(AdType.Interstitial);
+                return AdServerIds.PubcenterServerId(AdType.Interstitial);
             }
         }
 

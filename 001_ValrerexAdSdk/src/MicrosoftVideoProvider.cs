@@ -63,7 +63,7 @@ namespace Valrerex.AdSdk
         {
             get
             {
-                return InterstitialProviders.PubcenterServerId(AdType.Video);
+                return AdServerIds.PubcenterServerId(AdType.Video);
             }
         }
 

@@ -22,7 +22,7 @@ namespace Valrerex.AdSdk {
 			mHeight = height;
 		}
 		internal override string AdServerId {
-			get { return InterstitialProviders.RalvatoServerId(AdType.Banner); }
+			get { return AdServerIds.RalvatoServerId(AdType.Banner); }
 		}
 		/// <summary>
 		/// Reports false before OnCreate and after OnClose, when there is no viewer.

@@ -20,7 +20,7 @@ namespace Valrerex.AdSdk {
 			mInterstitial.AdClosed += Interstitial_AdClosed;
 		}
 		internal override string AdServerId {
-			get { return InterstitialProviders.RalvatoServerId(AdType.Interstitial); }
+			get { return AdServerIds.RalvatoServerId(AdType.Interstitial); }
 		}
 		internal override void Load() {
 			// Success comes back later through NewAdAvailable and failure through AdError, not

@@ -22,7 +22,7 @@ namespace Valrerex.AdSdk
     /// InterstitialManager.SortProviders matches providers by these exact strings, so a change here
     /// must match the server's ids.
     /// </summary>
-    internal static class InterstitialProviders
+    internal static class AdServerIds
     {
         public static string PubcenterServerId(AdType type)
         {
