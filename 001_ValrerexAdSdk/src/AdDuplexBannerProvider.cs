@@ -117,9 +117,9 @@ namespace Valrerex.AdSdk
                 mAdController.AdLoadingError += new EventHandler<AdLoadingErrorEventArgs>(AdController_AdLoadingError);
                 mAdController.AdClick += new EventHandler<AdClickEventArgs>(AdController_AdClick);
                 mAdController.NoAd += new EventHandler<NoAdEventArgs>(AdController_NoAd);
-                // The control refreshes itself every 60000 ms, the same as the manager's
-                // BannerRefreshInterval, so OnRefresh only does the bookkeeping.
-                mAdController.RefreshInterval = 60000;
+                // The control refreshes itself every BannerRefreshInterval, as the manager does, so
+                // OnRefresh only does the bookkeeping.
+                mAdController.RefreshInterval = BannerManager.BannerRefreshInterval;
                 AddControl(mAdController);
                 mAdController.Visibility = Visibility.Visible;
             }

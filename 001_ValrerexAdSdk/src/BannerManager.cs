@@ -46,7 +46,7 @@ namespace Valrerex.AdSdk
         private int mCurrentIndex;
         private int mFailedProviders;
 
-        private const int BannerRefreshInterval = 60000;
+        internal const int BannerRefreshInterval = 60000;
         /// <summary>
         /// Wait used after every sorted provider has failed in a row.
         /// </summary>
