@@ -140,14 +140,14 @@ namespace Valrerex.AdSdk
 
         private string mDefaultBannerProviderPriority = String.Join(",", new [] 
         { 
-            // Provider priority list for {{{Banner}}}
+            // Provider priority list for Banner
             AdServerIds.PubcenterServerId(AdType.Banner),
             AdServerIds.RalvatoServerId(AdType.Banner),
             AdServerIds.AdDuplexServerId(AdType.Banner) 
         });
         private string mDefaultInterstitialProviderPriority = String.Join(",", new [] 
         { 
-            // Provider priority list for {{{Interstitial}}}
+            // Provider priority list for Interstitial
             AdServerIds.RalvatoServerId(AdType.Interstitial),
             AdServerIds.PubcenterServerId(AdType.Interstitial),
             AdServerIds.AdDuplexServerId(AdType.Interstitial),
@@ -271,7 +271,7 @@ namespace Valrerex.AdSdk
         public void SetDefaultPriority(AdType type, params string[] list)
         {
             Log.Info("Setting new default list for {0} size {1}", type.ToString(), list.Length);
-            String value = String.Join(",", list.ToArray());
+            String value = String.Join(",", list);
             if (value == "")
             {
                 return;

@@ -136,21 +136,18 @@ namespace Valrerex.AdSdk
 
         public void ShowPromotion(PromotionPlacement promotionPlacement)
         {
-            var showedPromo = (int)promotionPlacement;
+            var placement = (int)promotionPlacement;
 
             if (mPromotions == null)
             {
                 return;
             }
 
-            // This list is not used below; disabled promotions are filtered out by
-            // CanShowTimedPromotion.
-            var disabledPromotions = DisabledPromotions.ToList();
             var promotionCandidates = new List<Promotion>();
 
             foreach (var promo in mPromotions)
             {
-                if (promo.promo_placement != showedPromo)
+                if (promo.promo_placement != placement)
                 {
                     continue;
                 }

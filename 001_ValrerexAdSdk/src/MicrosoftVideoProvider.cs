@@ -10,7 +10,7 @@ namespace Valrerex.AdSdk
     /// </summary>
     internal class MicrosoftVideoProvider : VideoProvider
     {
-        private static readonly Log Log = new Log("MicrosoftInterstitialProvider");
+        private static readonly Log Log = new Log("MicrosoftVideoProvider");
 
         private InterstitialAd mFullscreenAd;
 
@@ -23,7 +23,7 @@ namespace Valrerex.AdSdk
         /// </summary>
         internal MicrosoftVideoProvider(string appId, string adUnitId)
         {
-            Log.Info("Initializing MicrosoftInterstitialProvider");
+            Log.Info("Initializing MicrosoftVideoProvider");
 
             mFullscreenAd = new InterstitialAd();
             

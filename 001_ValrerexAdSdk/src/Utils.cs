@@ -50,8 +50,7 @@ namespace Valrerex.AdSdk
                 {
                     if (httpResponse.IsSuccessStatusCode)
                     {
-                        var rawContents = await httpResponse.Content.ReadAsStringAsync();
-                        response = rawContents;
+                        response = await httpResponse.Content.ReadAsStringAsync();
                         Log.Debug("HTTP post to {0}, successful, response={1}", url, response);
                     }
                     else
